@@ -146,7 +146,7 @@ public static class ClipHistoryRules
     /// other kinds have no text form.</summary>
     public static string? SnippetText(ClipItem item) => item.Kind switch
     {
-        ClipKind.Text or ClipKind.Image => item.Text.ReplaceLineEndings("\n"),
+        ClipKind.Text or ClipKind.RichText => item.Text.ReplaceLineEndings("\n"),
         ClipKind.Files => string.Join("\n", item.Files ?? []),
         _ => null,
     };

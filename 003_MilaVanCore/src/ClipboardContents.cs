@@ -1,6 +1,5 @@
 namespace MilaVan.Core;
 
-public enum ClipKind { Text, RichText, Picture, Files }
 /// <summary>
 /// What one clipboard capture came to; Added and Repeated are the only ones that record something.
 /// </summary>

@@ -293,7 +293,7 @@ public static class LibraryEdits {
             if (existing >= 0) {
                 // The newer one wins, and only one whose abbreviation is free takes its place.
                 if (incoming.Modified > snippets[existing].Modified
-                    && Abbreviations.Check(incoming.Abbreviation, snippets, incoming.Id) == AbbreviationIssue.None) {
+                    && Abbreviations.Check(incoming.Abbreviation, snippets, incoming.Id) == AbbreviationProblem.None) {
                     snippets[existing] = incoming; imported_++;
                 } else { kept++; }
                 continue;
@@ -335,7 +335,7 @@ public static class LibraryEdits {
         foreach (CsvSnippet row in rows) {
             // Rows are checked against the snippets added so far as well, so two rows with the
             // same abbreviation add only the first.
-            if (Abbreviations.Check(row.Abbreviation, snippets) != AbbreviationIssue.None) { skipped++; continue; }
+            if (Abbreviations.Check(row.Abbreviation, snippets, "") != AbbreviationProblem.None) { skipped++; continue; }
 
             snippets.Add(new(SnippetLibrary.NewId(), row.Name, row.Abbreviation, row.Text, group.Id,
                 stamp, stamp));

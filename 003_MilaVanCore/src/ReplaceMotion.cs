@@ -468,9 +468,11 @@ public static class ReplaceMotion
 
         public void EndCaret()
         {
-            SceneLine line = scene.Lines[scene.CursorLine];
+            // A cursor line of -1 is after the last character: the end of the last line.
+            SceneLine line = scene.CursorLine < 0 ? scene.Lines[^1] : scene.Lines[scene.CursorLine];
+            int column = scene.CursorLine < 0 ? line.Text.Length : scene.CursorColumn;
             // A cursor at column 0 skips Measure, so an empty prefix is never measured.
-            double width = line.X + (scene.CursorColumn == 0 ? 0 : scene.Measure(line.Text[..scene.CursorColumn]));
+            double width = line.X + (column == 0 ? 0 : scene.Measure(line.Text[..column]));
             Caret(width, line.Y);
         }
 

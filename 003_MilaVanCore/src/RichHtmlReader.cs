@@ -281,7 +281,7 @@ namespace MilaVan.Core
             void StartItem()
             {
                 Frame? container = _open.LastOrDefault(f => f.Name is "ul" or "ol");
-                _list = container?.Name == "ol" ? RichList.Numbered : RichList.Bulleted;
+                _list = container?.Name == "ol" ? RichList.Number : RichList.Bullet;
                 // Nesting depth gives the level, held between 0 and 8: an item inside three lists
                 // is level 2.
                 _level = Math.Clamp(_open.Count(f => f.Name is "ul" or "ol") - 1, 0, 8);
