@@ -8,7 +8,7 @@ using MilaVan.Library;
 using MilaVan.Resources;
 using MilaVan.Settings;
 using MilaVan.Shell;
-using MilaVan.Windows.Native;
+using static MilaVan.Foundation.Native;
 using ExpansionDesktopOutput = MilaVan.Expansion.DesktopOutput;
 
 namespace MilaVan.ClipboardHistory;

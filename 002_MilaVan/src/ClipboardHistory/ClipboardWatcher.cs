@@ -132,7 +132,7 @@ internal sealed class ClipboardWatcher : IDisposable
             return;
         }
         // Tries 0, 1 and 2 pass, so a busy clipboard is tried three more times, 300 ms apart.
-        if (recorded.Outcome == ClipRecorded.Busy && _tries++ < 3)
+        if (recorded.Outcome == ClipRecorded.Locked && _tries++ < 3)
         {
             // Another program still holds the clipboard: try again a little later, a few times at most.
             _soon.Interval = TimeSpan.FromMilliseconds(300);

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MilaVan.Foundation;
-using MilaVan.Platform;
-using MilaVan.Platform.Direct;
 using MilaVan.Settings;
 namespace MilaVan.Direct;
 

@@ -320,7 +320,7 @@ public sealed class UpdateNotifier
     internal static (string title, string text) CheckResult(UpdateStatus status) => status switch
     {
         UpdateStatus.UpToDate => (Strings.Update_UpToDateTitle, string.Format(Strings.Update_UpToDateText, AppInfo.Version)),
-        UpdateStatus.NoConnection => (Strings.Update_CheckFailedTitle, Strings.Update_ErrorOffline),
+        UpdateStatus.Offline => (Strings.Update_CheckFailedTitle, Strings.Update_ErrorOffline),
         _ => (Strings.Update_CheckFailedTitle, Strings.Update_ErrorServer)
     };
     /// <summary>
@@ -410,7 +410,7 @@ public sealed class UpdateNotifier
             {
                 UpdateStatus.Available => string.Format(Strings.Update_Available, Format(check.Update!.Version)),
                 UpdateStatus.UpToDate => string.Format(Strings.Update_UpToDate, AppInfo.Version),
-                UpdateStatus.NoConnection => Strings.Update_ErrorOffline,
+                UpdateStatus.Offline => Strings.Update_ErrorOffline,
                 _ => Strings.Update_ErrorServer
             };
             // Runs after CheckAsync has stored or cleared the update, so the button follows the

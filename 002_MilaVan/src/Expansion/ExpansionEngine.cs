@@ -135,8 +135,8 @@ internal sealed class ExpansionEngine : IDisposable
     /// <summary>The effect for this replacement: none for an insertion, else the setting as the system's animation preference allows.</summary>
     private ReplaceAnimation EffectFor(Match? match)
     {
-        if (match is null || Animation == ReplaceAnimation.None)
-            return ReplaceAnimation.None;
+        if (match is null || Animation == ReplaceAnimation.Off)
+            return ReplaceAnimation.Off;
 
         return ReplaceMotion.Effective(Animation, AnimationEffects());
     }
@@ -182,8 +182,8 @@ internal sealed class ExpansionEngine : IDisposable
     {
         var expansion = Expand(snippet);
         // Rich snippets are never animated; only plain text gets an effect.
-        var effect = snippet.Rich is null ? EffectFor(match) : ReplaceAnimation.None;
-        if (effect == ReplaceAnimation.Type)
+        var effect = snippet.Rich is null ? EffectFor(match) : ReplaceAnimation.Off;
+        if (effect == ReplaceAnimation.Typewriter)
         {
             var keystrokes = match!.Keystrokes;
             // Typing stops if the user presses a key meanwhile.

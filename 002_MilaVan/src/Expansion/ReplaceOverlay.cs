@@ -240,7 +240,7 @@ internal sealed class ReplaceOverlay : Window
         Top = -30000,
         Width = 4,
         Height = 4,
-        Content = new ReplaceStage(ReplaceAnimation.Push, new ReplaceScene("", 0, [new SceneLine(" ", 0, 0, 1)], 1, 1, _ => 1, -1, 0), StageColors.For(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White))
+        Content = new ReplaceStage(ReplaceAnimation.Glide, new ReplaceScene("", 0, [new SceneLine(" ", 0, 0, 1)], 1, 1, _ => 1, -1, 0), StageColors.For(System.Windows.Media.Colors.Black, System.Windows.Media.Colors.White))
       };
       warm.SourceInitialized += (_, _) => WindowHelpers.MakeClickThrough(warm);
       // The throwaway window closes as soon as it has rendered once.
@@ -278,7 +278,7 @@ internal sealed class ReplaceOverlay : Window
       //Measured in Ideal mode, WPF's default.
       TextStyle style = TextStyle.For(before);
       Func<string, double> measure = ReplaceStage.Measurer(style.Typeface, style.Size, TextFormattingMode.Ideal, 1);
-      ReplaceScene? scene = ReplaceLayout.Place(request.Abbreviation, request.Text, measure, style.Size, before.Caret, lineStart: before.LineStart);
+      ReplaceScene? scene = ReplaceLayout.Place(request.Abbreviation, request.Text, measure, style.Size, before.Caret, null, lineStart: before.LineStart);
       if (scene is null)
         return null;
       // The top before moving to the baseline is kept for sampling colours where the text sits.

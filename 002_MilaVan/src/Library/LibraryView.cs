@@ -682,10 +682,10 @@ public sealed class LibraryView : Grid
             : Abbreviations.Check(shown, _store.Library.Snippets, _editing.Id);
         _abbreviationNote.Text = problem switch
         {
-            AbbreviationProblem.Short => string.Format(Strings.Editor_AbbreviationTooShort, 2),
-            AbbreviationProblem.Long => string.Format(Strings.Editor_AbbreviationTooLong, 32),
+            AbbreviationProblem.TooShort => string.Format(Strings.Editor_AbbreviationTooShort, 2),
+            AbbreviationProblem.TooLong => string.Format(Strings.Editor_AbbreviationTooLong, 32),
             AbbreviationProblem.HasSpace => Strings.Editor_AbbreviationSpace,
-            AbbreviationProblem.Taken => Strings.Editor_AbbreviationTaken,
+            AbbreviationProblem.Duplicate => Strings.Editor_AbbreviationTaken,
             _ => shown.Length == 0 || IsJustPrefix(shown) ? Strings.Editor_AbbreviationNone
                 : string.Format(Strings.Editor_AbbreviationHint, shown)
         };
@@ -1010,8 +1010,8 @@ public sealed class LibraryView : Grid
         {
             // The pictures go into the file with the snippets, so the export stands on its own.
             var snapshot = _store.Pictures.WithData(LibraryEdits.Export(_store.Library, only));
-            // Written without indentation, and as UTF-8 with no byte-order mark.
-            File.WriteAllText(dialog.FileName, LibraryFile.Write(snapshot, pretty: false, PictureStorage.Embedded),
+            // Written as UTF-8 with no byte-order mark.
+            File.WriteAllText(dialog.FileName, LibraryFile.Write(snapshot, withDeleted: false, PictureStorage.Inline),
                 new UTF8Encoding(false));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -1,4 +1,9 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media.Imaging;
 using MilaVan.Core;
+using WpfList = System.Windows.Documents.List;
 
 namespace MilaVan.Library;
 
@@ -67,7 +72,7 @@ internal static class RichFlow
     /// <summary>
     /// Bullets cycle by depth: level 4 gives 4 % 3 = 1, a circle.
     /// </summary>
-    private static TextMarkerStyle Marker(RichList kind, int level) => kind is RichList.Numbered
+    private static TextMarkerStyle Marker(RichList kind, int level) => kind is RichList.Number
         ? TextMarkerStyle.Decimal
         : (level % 3) switch
         {
@@ -82,8 +87,8 @@ internal static class RichFlow
     /// </summary>
     private static RichList Kind(WpfList list) => list.MarkerStyle is TextMarkerStyle.LowerRoman
         or TextMarkerStyle.UpperRoman or TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.Decimal
-        ? RichList.Numbered
-        : RichList.Bulleted;
+        ? RichList.Number
+        : RichList.Bullet;
 
     private static void AddInlines(InlineCollection inlines, RichParagraph paragraph, RichDocument rich, Func<RichPicture, string> file)
     {

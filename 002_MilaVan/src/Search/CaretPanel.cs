@@ -43,8 +43,8 @@ internal static class CaretPanel
             var place = PanelPlacement.AtCaret(x, y, info.rcWork.Left, info.rcWork.Top,
                                                info.rcWork.Right, info.rcWork.Bottom,
                                                (int)(panel.Width * scale), (int)(RoomBelow * scale));
-            x = place.x;
-            y = place.y;
+            x = place.X;
+            y = place.Y;
         }
         // WPF sets the size, so only the position changes here, without activating the window.
         SetWindowPos(source.Handle, nint.Zero, x, y, 0, 0,

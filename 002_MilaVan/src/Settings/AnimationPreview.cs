@@ -225,7 +225,7 @@ internal sealed class AnimationPreview : Border
         ReplaceAnimation animation = Playing;
         // With no animation, or with the reduced choice yielding none, there is no stage and the
         // text layer alone shows the result.
-        if (animation != ReplaceAnimation.None)
+        if (animation != ReplaceAnimation.Off)
         {
             _stage = new ReplaceStage(animation, _sceneData, StageColors.For(_colors.Ink, _colors.Window)) { ShowCaret = true };
             // The stage draws in scene coordinates, so it is given the crop's corner to shift by,
@@ -258,8 +258,7 @@ internal sealed class AnimationPreview : Border
         // Only whether the effect is running matters to the text layer, so its progress is
         // flattened to zero and fade is dropped; otherwise the text would be redrawn on every
         // frame of the effect.
-        key.Effect = moment.Effect.HasValue ? 0 : null;
-        key.Fade = 0;
+        key = moment with { Effect = moment.Effect.HasValue ? 0 : null, Fade = 0 };
 
         ReplacePreview.Moment? previous = _shown;
         if (previous != key)

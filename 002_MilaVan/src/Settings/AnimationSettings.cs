@@ -49,7 +49,7 @@ internal static class AnimationSettings
     /// Human-readable name for the typed-text line break — an Enter key combination, so
     /// both names are localized.
     public static string Title(TypedLineBreak lineBreak)
-        => lineBreak == TypedLineBreak.BareLineFeed ? Strings.Key_Enter : $"{Strings.Key_Shift}+{Strings.Key_Enter}";
+        => lineBreak == TypedLineBreak.Enter ? Strings.Key_Enter : $"{Strings.Key_Shift}+{Strings.Key_Enter}";
 
     /// The motion picker widget. Choices carry their id as ComboBoxItem.Tag; the
     /// selection is bound two-way to ExpansionAnimation.
@@ -60,7 +60,7 @@ internal static class AnimationSettings
         // display title.
         combo.SelectedValuePath = "Tag";
         combo.Items.Add(new ComboBoxItem
-            { Content = Title(ReplaceAnimation.None), Tag = ReplaceMotion.Id(ReplaceAnimation.None) });
+            { Content = Title(ReplaceAnimation.Off), Tag = ReplaceMotion.Id(ReplaceAnimation.Off) });
         // Disabled separator between the off choice and the motion list.
         combo.Items.Add(new ComboBoxItem
         {
@@ -91,7 +91,7 @@ internal static class AnimationSettings
     {
         var combo = SettingsKit.Choice("TypedLineBreakId",
             new[] { (Title(TypedLineBreak.ShiftEnter), ReplaceMotion.Id(TypedLineBreak.ShiftEnter)),
-                    (Title(TypedLineBreak.BareLineFeed), ReplaceMotion.Id(TypedLineBreak.BareLineFeed)) });
+                    (Title(TypedLineBreak.Enter), ReplaceMotion.Id(TypedLineBreak.Enter)) });
         AutomationProperties.SetName(combo, Strings.Animation_TypedLineBreak);
         return combo;
     }

@@ -110,7 +110,7 @@ internal static class SettingsSyncSection
     /// </summary>
     internal static string StatusText(SettingsSyncStatus status, DateTimeOffset? lastSynced) => status switch
     {
-        SettingsSyncStatus.Waiting => AppStrings.SettingsSync_Waiting,
+        SettingsSyncStatus.WaitingForFolder => AppStrings.SettingsSync_Waiting,
         SettingsSyncStatus.CannotRead => AppStrings.SettingsSync_CannotRead,
         SettingsSyncStatus.Synced when lastSynced is { } at =>
             at.ToLocalTime().Date == DateTime.Today

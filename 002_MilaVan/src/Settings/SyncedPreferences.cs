@@ -31,11 +31,11 @@ internal sealed class SyncedPreferences(Preferences preferences) : ISyncedSettin
     };
 
     /// <summary>
-    /// Returns two maps: Shared holds plain values that mean the same on every computer, System
+    /// Returns two maps: Shared holds plain values that mean the same on every computer, Own
     /// holds excluded apps and hotkeys, which depend on the machine's files and keyboard. Each
     /// hotkey is written as an object, and an empty object stands for "no shortcut".
     /// </summary>
-    public (IDictionary<string, JsonNode?> Shared, IDictionary<string, JsonNode?> System) Export() =>
+    public (IDictionary<string, JsonNode?> Shared, IDictionary<string, JsonNode?> Own) Export() =>
     (
         new Dictionary<string, JsonNode?>
         {
