@@ -21,7 +21,7 @@ internal sealed class DesktopOutput : IOutput
 
     public string ClipboardText() => throw new NotImplementedException();
 
-    public void Replace(int erase, MilaVan.Core.Expansion text, Action sent = null) => throw new NotImplementedException();
+    public void Replace(int erase, MilaVan.Core.Expansion text, Action? sent = null) => throw new NotImplementedException();
 
     public void Type(int erase, MilaVan.Core.Expansion text, nint window, TypedLineBreak lineBreak, Func<bool> interrupted) => throw new NotImplementedException();
 
