@@ -1,7 +1,14 @@
-// SKELETON: replaced by issue 8
 namespace MilaVan.Core;
 
+/// <summary>Brings copied content into the rich snippet format.</summary>
 public static class RichImport
 {
-    public static RichDocument? FromClipItem(ClipItem item) => throw new NotImplementedException();
+    /// <summary>
+    /// A clip as a rich document: its HTML read with the formatting a snippet keeps, else its text
+    /// form as plain paragraphs; null when it has neither.
+    /// </summary>
+    public static RichDocument? FromClipItem(ClipItem item) =>
+        item.Html is { } html ? RichHtmlReader.Read(html).Document
+        : ClipHistoryRules.SnippetText(item) is { } text ? RichText.FromPlain(text)
+        : null;
 }
