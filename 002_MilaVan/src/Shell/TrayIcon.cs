@@ -33,7 +33,12 @@ internal sealed class TrayIcon : IDisposable
         items.Clear();
         items.Add(Item(Strings.Tray_Search, () => App.ShowSearch(true)));
         if (preferences.ClipboardHistoryEnabled)
+        {
             items.Add(Item(Strings.Clipboard_MenuItem, () => App.ShowClipboardHistory(true)));
+            items.Add(preferences.ClipboardHistoryPaused
+                ? Item(Strings.Clipboard_Resume, () => preferences.ClipboardHistoryPaused = false)
+                : Item(Strings.Clipboard_Pause, () => preferences.ClipboardHistoryPaused = true));
+        }
         items.Add(Item(Strings.Tray_OpenLibrary, () => Library.LibraryView.ShowSingle()));
         items.Add(Item(Strings.Tray_Settings, () => Settings.SettingsWindow.ShowSingle()));
         items.Add(new Forms.ToolStripSeparator());
