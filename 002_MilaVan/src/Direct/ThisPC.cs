@@ -1,9 +1,14 @@
-// SKELETON: replaced by issue 10
+using MilaVan.Foundation;
+
 namespace MilaVan.Direct;
 
+/// <summary>What the update check and the count tell the site about this computer, and the way out to
+/// the browser.</summary>
 internal static class ThisPC
 {
-    public static string WindowsVersion => throw new NotImplementedException();
+    /// <summary>The version of Windows, such as 10.0.22631.0.</summary>
+    public static string WindowsVersion => Environment.OSVersion.Version.ToString();
 
-    public static void Open(Uri page) => throw new NotImplementedException();
+    /// <summary>Opens the page in the default browser; the escaped form keeps an install fragment intact.</summary>
+    public static void Open(Uri page) => Browser.Open(page.AbsoluteUri);
 }
