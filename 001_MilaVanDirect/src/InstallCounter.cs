@@ -26,6 +26,9 @@ public sealed class InstallCounter
         _settings = settings;
     }
 
+    /// <summary>The machine's identifier, from which a first identifier is made.</summary>
+    public string? MachineId { get; init; }
+
     /// <summary>Sends today's count unless counting is off or it already went out today. A
     /// count the site did not take throws and stays due.</summary>
     public async Task SendIfDueAsync(Version version, string windowsVersion, CancellationToken cancel)
@@ -36,7 +39,7 @@ public sealed class InstallCounter
         if (_settings.LastSentDay == today)
             return;
         using HttpResponseMessage response = await _http.PostAsJsonAsync(Address,
-            new { install = InstallFor(_settings, null), version = version.ToString(), windows = windowsVersion }, cancel).ConfigureAwait(false);
+            new { install = InstallFor(_settings, MachineId), version = version.ToString(), windows = windowsVersion }, cancel).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         _settings.LastSentDay = today;
     }

@@ -88,7 +88,7 @@ public static class DirectApp {
         // Http is a static field initialised before Start runs, so the checker and counter share
         // one client with a 20 second timeout and 1 MiB response limit.
         Updates=new UpdateNotifier(new UpdateChecker(Http),isBusy) { InstallsAtOnce=installUpdateNow };
-        Installs=new InstallCounter(Http,new InstallCountSettings());
+        Installs=new InstallCounter(Http,new InstallCountSettings()) { MachineId=InstallationId.MachineId };
         Reviews=new Reviewer(new ReviewSender(ReviewSender.CreateClient()),new ReviewSettings(),"snippets");
         Updates.Start(Stopping.Token);
         CountInstallationDaily();

@@ -30,6 +30,16 @@ public class InstallCounterTests
     }
 
     [Fact]
+    public async Task FirstCountMakesTheIdentifierFromTheMachine()
+    {
+        Site site = new(_ => Site.Answer(""));
+        Settings settings = new();
+        await new InstallCounter(site.Client(), settings) { MachineId = "machine" }.SendIfDueAsync(new Version(1, 2), "10.0.26100", CancellationToken.None);
+        Assert.Equal(InstallCounter.InstallFor(new Settings(), "machine"), settings.Install);
+        Assert.Contains(settings.Install, Assert.Single(site.Requests).Body);
+    }
+
+    [Fact]
     public async Task NoCountWhileCountingIsOff()
     {
         Site site = new(_ => Site.Answer(""));
