@@ -27,7 +27,7 @@ internal interface IOutput
     /// <summary>Types the text, stopping early when <paramref name="interrupted"/> says so.</summary>
     void Type(int erase, MilaVan.Core.Expansion text, nint window, TypedLineBreak lineBreak, Func<bool> interrupted);
 
-    CaretSpot Caret(nint window);
+    CaretSpot? Caret(nint window);
 
     /// <summary>
     /// Prepare is called before Animate for the same request.

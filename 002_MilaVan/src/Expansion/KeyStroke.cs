@@ -1,4 +1,3 @@
-// SKELETON: replaced by issue 6
 namespace MilaVan.Expansion;
 
 /// <summary>One key pressed, as the low-level keyboard hook reports it.</summary>
