@@ -121,6 +121,30 @@ public sealed class SettingsSyncTests : IDisposable
     }
 
     [Fact]
+    public void SyncNowTakesANewerFileInElseWritesThisComputersSettings()
+    {
+        var settings = new Settings { Shared = { ["theme"] = "dark" } };
+        var state = new State { Folder = _folder, LastModified = Noon };
+        var engine = Engine(settings, state, new Clock(Noon));
+
+        engine.SyncNow();
+        Assert.False(File.Exists(FilePath));
+
+        state.Enabled = true;
+        var later = Noon.AddMinutes(1);
+        Write(later, "light");
+        engine.SyncNow();
+        Assert.Equal("light", settings.Took!["theme"].GetString());
+        Assert.Equal(later, Saved().Modified);
+
+        settings.Shared["theme"] = "blue";
+        engine.SyncNow();
+        Assert.Equal(later.AddSeconds(1), Saved().Modified);
+        Assert.Equal("blue", Saved().Shared["theme"].GetString());
+        Assert.Equal(SettingsSyncStatus.Synced, engine.Status);
+    }
+
+    [Fact]
     public void WriteKeepsWhatOthersWroteAndStepsPastTheirTime()
     {
         var ahead = Noon.AddMinutes(3);
