@@ -103,7 +103,7 @@ public sealed class SnippetStore : IDisposable
     /// that holds the same already is left as it is.
     /// </summary>
     /// <returns>False when it could not be saved.</returns>
-    bool Save(Action<string>? failed = null)
+    bool Sync(Action<string>? failed)
     {
         try
         {
@@ -126,14 +126,14 @@ public sealed class SnippetStore : IDisposable
         }
     }
 
-    void Save() => Save(message => SaveFailed?.Invoke(message));
+    void Save() => Sync(message => SaveFailed?.Invoke(message));
 
     /// <summary>What another copy wrote comes in here; a file that cannot be read now is waited out.</summary>
     void Reread()
     {
         _readSoon.Stop();
         var before = Library;
-        if (Save(failed: null) && !LibraryComparison.SameContent(before, Library)) Changed?.Invoke();
+        if (Sync(failed: null) && !LibraryComparison.SameContent(before, Library)) Changed?.Invoke();
     }
 
     void Write(string path, SnippetLibrary library)
