@@ -19,24 +19,17 @@ public class InstallCounterTests
     public async Task CountIsSentOnceADay()
     {
         Site site = new(_ => Site.Answer(""));
-        Settings settings = new() { Install = "abc" };
-        await Send(site, settings);
-        await Send(site, settings);
+        Settings settings = new();
+        InstallCounter counter = new(site.Client(), settings) { MachineId = "machine" };
+        await counter.SendIfDueAsync(new Version(1, 2, 0, 0), "10.0.26100", CancellationToken.None);
+        await counter.SendIfDueAsync(new Version(1, 2, 0, 0), "10.0.26100", CancellationToken.None);
 
         (Uri address, string? body) = Assert.Single(site.Requests);
         Assert.Equal("belsarel.com", address.Host);
-        Assert.Equal("""{"install":"abc","version":"1.2.0.0","windows":"10.0.26100"}""", body);
-        Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), settings.LastSentDay);
-    }
-
-    [Fact]
-    public async Task FirstCountMakesTheIdentifierFromTheMachine()
-    {
-        Site site = new(_ => Site.Answer(""));
-        Settings settings = new();
-        await new InstallCounter(site.Client(), settings) { MachineId = "machine" }.SendIfDueAsync(new Version(1, 2), "10.0.26100", CancellationToken.None);
+        // The first count makes the identifier from the machine's.
         Assert.Equal(InstallCounter.InstallFor(new Settings(), "machine"), settings.Install);
-        Assert.Contains(settings.Install, Assert.Single(site.Requests).Body);
+        Assert.Equal($$"""{"install":"{{settings.Install}}","version":"1.2.0.0","windows":"10.0.26100"}""", body);
+        Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), settings.LastSentDay);
     }
 
     [Fact]

@@ -46,4 +46,11 @@ public class ReviewerTests
         Assert.Equal(taken, reviewer.Sent);
         Assert.Equal(taken ? new ReviewDraft() : Good, reviewer.Draft);
     }
+
+    [Fact]
+    public void WebPagesOpenInTheLanguageWithTheInstallation()
+    {
+        Assert.Equal("https://belsarel.com/pt-br/snippets/review#install=abc", WebReview.Address("snippets", "pt-BR", "abc").AbsoluteUri);
+        Assert.Equal("https://belsarel.com/ideas/new?app=snippets#install=abc", WebIdea.Address("snippets", "en", "abc").AbsoluteUri);
+    }
 }

@@ -20,6 +20,10 @@ public sealed class SettingsTests
     public void TheCoffeeLinkOpensTheSiteInTheNearestLanguageItHas(string culture, string url) =>
         Assert.Equal(url, Website.CoffeeUrl(new CultureInfo(culture)));
 
+    [Fact]
+    public void TheHelpOpensInTheReadersLanguage() =>
+        Assert.Equal("https://product-site.example/de/snippets/help", Website.Url(Website.Page.Help, new CultureInfo("de-AT")));
+
     [Theory]
     [InlineData("1.2.0.0", "1.2")]
     [InlineData("2.0.5", "2.0.5")]
