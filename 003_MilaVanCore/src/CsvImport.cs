@@ -24,13 +24,14 @@ public static class CsvImport
         List<CsvSnippet> snippets = new();
         foreach (List<string> row in rows)
         {
-            // A row without an abbreviation or without text has nothing to make a snippet of.
-            if (row.Count < 2 || string.IsNullOrWhiteSpace(row[0]) || string.IsNullOrWhiteSpace(row[1]))
+            // A row without text has nothing to make a snippet of; a snippet may have no abbreviation,
+            // and one whose abbreviation cannot be used is left to the import, which skips it.
+            if (row.Count < 2 || string.IsNullOrWhiteSpace(row[1]))
                 continue;
             snippets.Add(new CsvSnippet(row.Count > 2 ? row[2].Trim() : "", row[0].Trim(),
                 row[1].ReplaceLineEndings("\n")));
         }
-        return snippets.Count > 0 ? snippets : throw new FormatException("No row has an abbreviation and a text.");
+        return snippets.Count > 0 ? snippets : throw new FormatException("No row has a text.");
     }
 
     /// <summary>The first line that is not blank, trimmed; empty when there is none.</summary>

@@ -56,13 +56,14 @@ public class ImportTests
     [Fact]
     public void CsvRowsJoinTheGroupOfThatName()
     {
-        var rows = CsvImport.Parse("Abbreviation,Text,Name\r\nhi,Hello,Greeting\naa,taken\nhi,again\nx,too short\n");
+        var rows = CsvImport.Parse("Abbreviation,Text,Name\r\nhi,Hello,Greeting\naa,taken\nhi,again\nx,too short\n ,no abbreviation\n");
 
         var result = LibraryEdits.ImportCsv(Here, rows, "WORK", Now);
 
-        Assert.Equal((1, 3), (result.Added, result.Skipped));
+        Assert.Equal((2, 3), (result.Added, result.Skipped));
         Assert.Single(result.Library.Groups);
-        var added = result.Library.Snippets[^1];
+        Assert.Equal(("", "no abbreviation"), (result.Library.Snippets[^1].Abbreviation, result.Library.Snippets[^1].Text));
+        var added = result.Library.Snippets[^2];
         Assert.Equal(("Greeting", "hi", "Hello", "G", Now), (added.Name, added.Abbreviation, added.Text, added.Group, added.Modified));
     }
 
@@ -92,7 +93,7 @@ public class ImportTests
     [Theory]
     [InlineData("")]
     [InlineData("abbreviation,text\r\n")]
-    [InlineData("hi,\n , text\nonly\n")]
+    [InlineData("hi,\n,  \nonly\n")]
     public void CsvWithoutUsableRowsIsRejected(string csv) =>
         Assert.Throws<FormatException>(() => CsvImport.Parse(csv));
 
