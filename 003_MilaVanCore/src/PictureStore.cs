@@ -91,9 +91,14 @@ public sealed class PictureStore
             // The same name there is the same picture.
             if (!File.Exists(target)) File.Copy(file, target);
         }
-        foreach (var file in files) File.Delete(file);
-        // The folder goes too, unless something else was kept in it.
-        if (files.Count > 0 && !Directory.EnumerateFileSystemEntries(PictureFolder).Any()) Directory.Delete(PictureFolder);
+        // Once all are copied, one that cannot be deleted here is only left behind.
+        try
+        {
+            foreach (var file in files) File.Delete(file);
+            // The folder goes too, unless something else was kept in it.
+            if (files.Count > 0 && !Directory.EnumerateFileSystemEntries(PictureFolder).Any()) Directory.Delete(PictureFolder);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         return moved;
     }
 

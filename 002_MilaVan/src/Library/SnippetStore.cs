@@ -75,16 +75,20 @@ public sealed class SnippetStore : IDisposable
 
     /// <summary>
     /// Moves the library and its pictures to another folder, joining a library already there.
-    /// Throws when that one cannot be read or the library cannot be written there; nothing has
-    /// moved then.
+    /// Throws when this one or that one cannot be read or the library cannot be written there;
+    /// nothing has moved then.
     /// </summary>
     public void MoveTo(string folder)
     {
         if (string.Equals(Path.GetFullPath(folder), Path.GetFullPath(_folder), StringComparison.OrdinalIgnoreCase)) return;
         var path = Path.Combine(folder, FileName);
-        var library = ReadText(path) is { } text
-            ? LibraryMerge.Merge(Library, LibraryFile.Parse(text), DateTimeOffset.UtcNow)
+        // What another copy wrote here since is taken along, as the file here is deleted after.
+        var mine = ReadText(FilePath) is { } current && current != _known
+            ? LibraryMerge.Merge(Library, LibraryFile.Parse(current), DateTimeOffset.UtcNow)
             : Library;
+        var library = ReadText(path) is { } text
+            ? LibraryMerge.Merge(mine, LibraryFile.Parse(text), DateTimeOffset.UtcNow)
+            : mine;
         Directory.CreateDirectory(folder);
         Write(path, library);
         Pictures = Pictures.MoveTo(folder);
