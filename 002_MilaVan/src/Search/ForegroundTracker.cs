@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using MilaVan.Foundation;
 
 namespace MilaVan.Search;
@@ -19,6 +20,13 @@ internal sealed class ForegroundTracker : IDisposable
 
     [DllImport("user32.dll")]
     static extern bool UnhookWinEvent(nint hook);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    static extern int GetClassName(nint window, StringBuilder name, int size);
+
+    // Clicking the tray icon brings the taskbar or its overflow flyout to the front first; they never
+    // hold the text cursor, so they are not remembered.
+    static readonly string[] s_taskbar = ["Shell_TrayWnd", "Shell_SecondaryTrayWnd", "NotifyIconOverflowWindow", "TopLevelWindowForOverflowXamlIsland"];
 
     static readonly uint s_ownProcess = (uint)Environment.ProcessId;
     // The delegate is kept in a field so the collector cannot free it while Windows still calls it.
@@ -49,7 +57,15 @@ internal sealed class ForegroundTracker : IDisposable
     }
 
     static bool IsOther(nint window) =>
-        window != nint.Zero && Native.GetWindowThreadProcessId(window, out var process) != 0 && process != s_ownProcess;
+        window != nint.Zero && Native.GetWindowThreadProcessId(window, out var process) != 0 && process != s_ownProcess
+        && !s_taskbar.Contains(ClassName(window));
+
+    static string ClassName(nint window)
+    {
+        var name = new StringBuilder(64);
+        GetClassName(window, name, name.Capacity);
+        return name.ToString();
+    }
 
     public void Dispose()
     {
