@@ -30,6 +30,7 @@ internal sealed class TrayIcon : IDisposable
     static void Fill(Forms.ToolStripItemCollection items)
     {
         var preferences = Preferences.Shared;
+        foreach (var old in items.OfType<Forms.ToolStripItem>().ToArray()) old.Dispose();
         items.Clear();
         items.Add(Item(Strings.Tray_Search, () => App.ShowSearch(true)));
         if (preferences.ClipboardHistoryEnabled)
