@@ -11,7 +11,7 @@ public sealed class AbbreviationMatcher
     /// the set is empty and Type matches nothing.
     /// </summary>
     private volatile Lookup _lookup = new([]);
-    private readonly char[] _typed = new char[128];
+    private char[] _typed = new char[128];
     private int _count;
 
     public AbbreviationMatcher() { }
@@ -42,6 +42,8 @@ public sealed class AbbreviationMatcher
         // With nothing to match, clear the buffer rather than let stale characters match once a
         // set arrives.
         if (lookup.Longest == 0) { Reset(); return null; }
+        // Longest counts UTF-16 units, so 32 emoji may need more room than the buffer has.
+        if (_typed.Length < lookup.Longest) Array.Resize(ref _typed, lookup.Longest);
 
         // Full (a burst beyond the read batch) keeps the most recent characters: drop everything but
         // what a match could still turn out to be, rather than locking up.

@@ -177,7 +177,8 @@ public static class Pictures
 
                     // Each chunk adds 12 bytes beyond its data: 4 for the length, 4 for the type
                     // and 4 for the CRC.
-                    at += 12 + length;
+                    // Counted in long, so a length near 2^31 ends the walk instead of wrapping.
+                    at = (int)Math.Min(data.Length, at + 12L + length);
                 }
 
                 return null;

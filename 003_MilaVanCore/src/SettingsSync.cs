@@ -150,7 +150,7 @@ public sealed class SettingsSyncEngine : IDisposable
         _writeSoon?.Dispose();
         _writeSoon = null;
         if (!_state.Enabled || string.IsNullOrEmpty(_state.Folder)) return;
-        if (!Directory.Exists(_state.Folder)) { SetStatus(SettingsSyncStatus.WaitingForFolder); return; }
+        if (!Directory.Exists(_state.Folder)) { SetStatus(SettingsSyncStatus.WaitingForFolder); WriteLater(); return; }
 
         var path = SettingsFile.PathFor(_state.Folder, _appId);
 
@@ -188,6 +188,7 @@ public sealed class SettingsSyncEngine : IDisposable
         catch (Exception at) when (at is IOException or UnauthorizedAccessException)
         {
             SetStatus(SettingsSyncStatus.WaitingForFolder);     /** Dropbox holds a file for a moment - the next write or the timer tries again */
+            WriteLater();
             return;
         }
 
@@ -255,6 +256,9 @@ public sealed class SettingsSyncEngine : IDisposable
         // Another event within 500 ms restarts the wait, so a burst of events gives one read.
         _readSoon = _time.CreateTimer(_ => Post(() => { Read(); }), null, TimeSpan.FromMilliseconds(500), Timeout.InfiniteTimeSpan);
     }
+
+    /** A write that could not reach the folder stays pending, so the timer or Flush sends it once the folder is back */
+    private void WriteLater() => _writeSoon = _time.CreateTimer(_ => Post(Write), null, Every, Timeout.InfiniteTimeSpan);
 
     private void Unwatch() { _watcher?.Dispose(); _watcher = null; }
 

@@ -76,6 +76,10 @@ public class AbbreviationTests
         Assert.Equal("date", TypeAll(matcher, "xxxxxxxxxxdate"));
         TypeAll(matcher, "xxxxxxxxxx");
         Assert.Equal(4, matcher.Held);
+        // Thirty-two family emoji count as 32 characters but take 352 UTF-16 units.
+        var family = string.Concat(Enumerable.Repeat("👨‍👩‍👧‍👦", 32));
+        matcher.SetAbbreviations(["date", family]);
+        Assert.Equal(family, TypeAll(matcher, new string('x', 400) + family));
     }
 
     [Fact]

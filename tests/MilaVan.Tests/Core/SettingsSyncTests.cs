@@ -191,6 +191,17 @@ public sealed class SettingsSyncTests : IDisposable
         Assert.Equal(SettingsSyncStatus.Synced, engine.Status);
         Assert.Equal(Noon, Saved().Modified);
         Assert.Equal(Noon, state.LastModified);
+
+        // A change made while the folder was gone goes out once it is back.
+        var clock = new Clock(Noon.AddMinutes(1));
+        state.Folder = Path.Combine(_folder, "unplugged");
+        engine = Engine(new Settings(), state, clock);
+        engine.LocalChanged();
+        clock.Pending(SettingsSyncEngine.Quiet)!.Fire();
+        Assert.Equal(SettingsSyncStatus.WaitingForFolder, engine.Status);
+        Directory.CreateDirectory(state.Folder);
+        clock.Pending(SettingsSyncEngine.Every)!.Fire();
+        Assert.Equal(Noon.AddMinutes(1), SettingsFile.Parse(File.ReadAllText(SettingsFile.PathFor(state.Folder, App)), App)!.Modified);
     }
 
     [Fact]
