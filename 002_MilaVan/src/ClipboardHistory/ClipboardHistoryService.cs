@@ -128,8 +128,9 @@ internal sealed class ClipboardHistoryService : IDisposable
 	internal void Flush()
 	{
 		// Pending loads and clears finish before flushing, so the flush does not run while queued
-		// work is still using the store.
-		_loading.Wait();
+		// work is still using the store. A failed step is ignored, as in After, so it cannot stop
+		// every later save.
+		try { _loading.Wait(); } catch { }
 		_store.Flush();
 	}
 
@@ -317,7 +318,7 @@ internal sealed class ClipboardHistoryService : IDisposable
 		{
 			// The wait is bounded so quitting cannot hang on a stuck load. A timeout or a faulted
 			// task still reaches the flush, unless the flush itself throws.
-			_loading.Wait(TimeSpan.FromSeconds(5));
+			try { _loading.Wait(TimeSpan.FromSeconds(5)); } catch { }
 			_store.Flush();
 		}
 		catch

@@ -182,15 +182,14 @@ internal sealed class SyncedPreferences(Preferences preferences) : ISyncedSettin
             return (null, true);
         // Virtual-key codes fall in 1 to 254. Any other value, or one that is not an int, rejects
         // the whole shortcut.
-        if (!value.TryGetProperty("key_code", out var code) || !code.TryGetInt32(out var virtualKey)
+        if (!value.TryGetProperty("key_code", out var code) || code.ValueKind != JsonValueKind.Number || !code.TryGetInt32(out var virtualKey)
             || virtualKey is <= 0 or > 254)
             return null;
         var modifiers = System.Windows.Input.ModifierKeys.None;
-        // Unknown modifier names add nothing. The same happens for non-string entries, whose
-        // GetString either returns null or throws.
+        // Unknown modifier names add nothing, and so do entries that are not strings.
         if (value.TryGetProperty("modifiers", out var names) && names.ValueKind == JsonValueKind.Array)
             foreach (var name in names.EnumerateArray())
-                modifiers |= name.GetString() switch
+                modifiers |= (name.ValueKind == JsonValueKind.String ? name.GetString() : null) switch
                 {
                     "control" => System.Windows.Input.ModifierKeys.Control,
                     "alt" => System.Windows.Input.ModifierKeys.Alt,
