@@ -2,7 +2,7 @@ namespace MilaVan.Core;
 
 /// <summary>
 /// Pure engine logic: accumulate typed text from the hook and decide when it may replace what was
-/// typed (design/overview.md §11.1.2). The buffer holds at most <c>Longest</c> characters.
+/// typed. The buffer holds at most <c>Longest</c> characters.
 /// </summary>
 public sealed class AbbreviationMatcher
 {
@@ -18,7 +18,7 @@ public sealed class AbbreviationMatcher
 
     /// <summary>
     /// Replace the abbreviation set. Safe while <see cref="Type"/> and <see cref="Erase"/> run on another
-    /// thread (FR-42): the match is built whole and exchanged in one assignment, so a reply is the old
+    /// thread: the match is built whole and exchanged in one assignment, so a reply is the old
     /// set or the new one, never either half of it.
     /// </summary>
     public void SetAbbreviations(IEnumerable<string> abbreviations)
@@ -28,13 +28,13 @@ public sealed class AbbreviationMatcher
 
     /// <summary>
     /// How many characters are buffered. The pool holds at most one delivered per one of these, so it is
-    /// what the expansion is asked to settle first (FR-25).
+    /// what the expansion is asked to settle first.
     /// </summary>
     public int Held => _count;
 
     /// <summary>
     /// Feed one typed character. Returns the abbreviation to replace when it is one. The buffer is
-    /// cleared on a match (§11.1.2).
+    /// cleared on a match.
     /// </summary>
     public string? Type(char character)
     {
@@ -59,8 +59,8 @@ public sealed class AbbreviationMatcher
         }
         _typed[_count++] = character;
 
-        // Longest first: among abbreviations that both end here, the fuller one wins — the spec's note
-        // on the order in which the buffer is checked (abSHOT vs SHOT).
+        // Longest first: among abbreviations that both end here, the fuller one wins (abSHOT
+        // before SHOT).
         for (var length = Math.Min(lookup.Longest, _count); length >= lookup.Shortest; length--)
         {
             var tail = new string(_typed, _count - length, length);
@@ -70,13 +70,13 @@ public sealed class AbbreviationMatcher
         return null;
     }
 
-    /// <summary>Backspace deletes the last typed character (§11.1.5).</summary>
+    /// <summary>Backspace deletes the last typed character.</summary>
     public void Erase()
     {
         if (_count > 0) _count--;
     }
 
-    /// <summary>Focus changed, Escape, a click, or an unbuildable snippet (§11.1.3, FR-13a).</summary>
+    /// <summary>Focus changed, Escape, a click, or an unbuildable snippet.</summary>
     public void Reset()
     {
         Array.Clear(_typed, 0, _count);

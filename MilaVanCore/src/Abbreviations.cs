@@ -3,25 +3,25 @@ using System.Globalization;
 namespace MilaVan.Core;
 
 /// <summary>
-/// The rules of the text engine (design/overview.md §11): what may stand in front of a snippet.
+/// The rules of the text engine: what may stand in front of a snippet.
 /// </summary>
 public static class Abbreviations
 {
     /// <summary>A single letter collides with ordinary words far too often to be a trigger.</summary>
     public const int MinimumLength = 2;
 
-    /// <summary>The configured upper bound (design/requirements.md FR-11a).</summary>
+    /// <summary>The configured upper bound.</summary>
     public const int MaximumLength = 32;
 
     /// <summary>
     /// Its length as a person would count it. Emoji above all count as one character but may be eight
-    /// UTF-16 units (design/requirements.md FR-11).
+    /// UTF-16 units.
     /// </summary>
     public static int Length(string text) => new StringInfo(text).LengthInTextElements;
 
     /// <summary>
     /// Why an abbreviation may not be saved, if there is a reason other than the length. <paramref name="ownId"/>
-    /// is the snippet being changed; its own abbreviation does not count as a duplicate (FR-11a).
+    /// is the snippet being changed; its own abbreviation does not count as a duplicate.
     /// </summary>
     public static AbbreviationProblem Check(string abbreviation, IEnumerable<Snippet> snippets, string ownId)
     {
@@ -44,7 +44,7 @@ public static class Abbreviations
     }
 
     /// <summary>
-    /// May a snippet in the engine carry this one (FR-30)? It must still qualify as what the settings
+    /// May a snippet in the engine carry this one? It must still qualify as what the settings
     /// dialog expects; a snippet that does not is disabled until the abbreviation is changed.
     /// </summary>
     public static bool IsUsable(string abbreviation) =>

@@ -2,7 +2,7 @@ namespace MilaVan.Core;
 
 /// <summary>
 /// The Windows clipboard formats in one place — by name, since their numeric ids are assigned when an
-/// application starts. The marker formats are the basis of the privacy design (requirement FR-16).
+/// application starts. The marker formats are the basis of the privacy design.
 /// </summary>
 public static class ClipFormats
 {
@@ -12,7 +12,7 @@ public static class ClipFormats
     /// <summary>A device-independent bitmap without its file header (BITMAPINFOHEADER, colour table, pixels).</summary>
     public const string Dib = "CF_DIB";
 
-    /// <summary>As <see cref="Dib"/>, with the colour-management fields a bitmap view else loses (FR-04).</summary>
+    /// <summary>As <see cref="Dib"/>, with the colour-management fields a bitmap view else loses.</summary>
     public const string DibV5 = "CF_DIBV5";
 
     /// <summary>One or more file paths (DROPFILES followed by double-null-terminated wide strings).</summary>
@@ -30,7 +30,7 @@ public static class ClipFormats
     /// <summary>Optional modifier format whose data names a drag effect (copy, move, or link); not a marker.</summary>
     public const string PreferredDropEffect = "Preferred DropEffect";
 
-    // History privacy markers (FR-16, §10.2.9): their presence — not their content — decides.
+    // History privacy markers: their presence — not their content — decides.
     public const string ExcludeFromMonitoring = "ExcludeClipboardContentFromMonitorProcessing";
     /// <summary>Legacy viewer-by-viewer exclusion from clipboard-observing tools.</summary>
     public const string ViewerIgnore = "Clipboard Viewer Ignore";
@@ -47,7 +47,7 @@ public static class ClipFormats
 
     /// <summary>
     /// The marker formats, each with four zero bytes, set on clipboard content this process writes
-    /// itself (design/overview.md §10.2.9).
+    /// itself.
     /// </summary>
     public static IReadOnlyList<ClipFormat> OwnMarkers { get; } = Marks([ExcludeFromMonitoring,
         CanIncludeInHistory, CanUploadToCloud]);
@@ -72,7 +72,7 @@ public sealed record ClipFormat(string Name, byte[] Data);
 /// </summary>
 public sealed record ClipPicture(byte[] Png, int Width, int Height);
 
-/// <summary>Per-entry caps (requirements FR-13). Sized for text and screenshots, not bulk data.</summary>
+/// <summary>Per-entry caps. Sized for text and screenshots, not bulk data.</summary>
 public sealed record ClipLimits(long ItemBytes = 20 * 1024 * 1024, long SourceBytes = 160 * 1024 * 1024)
 {
     /// <summary>

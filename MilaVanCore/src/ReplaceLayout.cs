@@ -1,6 +1,6 @@
 namespace MilaVan.Core;
 
-/// <summary>Layout transforms shared by both captured-scene and Edit-relay display paths.</summary>
+/// <summary>Layout transforms shared by the ways a replacement is placed on screen.</summary>
 public static class ReplaceLayout
 {
     /// <summary>
@@ -25,7 +25,7 @@ public static class ReplaceLayout
     }
 
     /// <summary>
-    /// Render a tier-1 replacement straight from the real app's OWN geometry: one approximation
+    /// Render a replacement straight from the real app's OWN geometry: one approximation
     /// line per real wrap line, each placed within the exact rect the app occupied for it.
     /// Returns null on a line-count mismatch (caller falls back).
     /// </summary>
@@ -66,7 +66,7 @@ public static class ReplaceLayout
         return (lines, line, column);
     }
 
-    /// <summary>Tier-3 geometric placement: build the scene from the caret box seen before
+    /// <summary>Geometric placement: build the scene from the caret box seen before
     /// and/or after the expansion. Returns null if neither caret box is known.</summary>
     public static ReplaceScene? Place(string abbreviation, Expansion text,
         Func<string, double> measure, double fontSize,
