@@ -58,7 +58,7 @@ public static class ClipboardCapture
 
         // Files first: when a file is copied, its name may also be on the clipboard as text, but
         // the file list is what a paste needs.
-        var drop = Named("CF_HDROP");
+        var drop = Named(ClipFormats.Files);
         if (drop is not null)
         {
             var size = contents.SizeOf(drop);
@@ -72,14 +72,14 @@ public static class ClipboardCapture
                 return new(new ClipCapture(ClipKind.Files, string.Join("\n", files), Files: files), ClipSkip.None);
         }
 
-        var utf16 = Named("CF_UNICODETEXT");
+        var utf16 = Named(ClipFormats.UnicodeText);
         if (utf16 is not null)
         {
             // The budget covers the text together with its formatting: a rich-text copy is its
             // own copy of the text, so counting only one of them would let the formatted variant
             // weigh more than the plain variant of the same limit.
-            var rich = Named("Rich Text Format");
-            var html = Named("HTML Format");
+            var rich = Named(ClipFormats.Rtf);
+            var html = Named(ClipFormats.Html);
             // A negative size counts as zero, so it cannot lower the sum below the real size of
             // the other variants.
             var weighed = Math.Max(0, contents.SizeOf(utf16))
@@ -118,14 +118,14 @@ public static class ClipboardCapture
     // Preferred first: PNG keeps the alpha channel a DIB drops.
     private static (byte[]? Data, string? Format, string? Reason) Picture(IClipboardContents contents, Func<string, string?> name, ClipLimits limits)
     {
-        foreach (var candidate in new[] { "PNG", "image/png", "CF_DIBV5", "CF_DIB" })
+        foreach (var candidate in new[] { ClipFormats.Png, ClipFormats.MimePng, ClipFormats.DibV5, ClipFormats.Dib })
         {
             var actual = name(candidate);
             if (actual is null) continue;
             var size = contents.SizeOf(actual);
             // A copied PNG is already compressed and gets the item budget; a DIB is an
             // uncompressed bitmap and is weighed against the source budget.
-            var isPng = candidate is "PNG" or "image/png";
+            var isPng = candidate is ClipFormats.Png or ClipFormats.MimePng;
             var itemBytes = isPng ? limits.ItemBytes : limits.SourceBytes;
             // The size is checked before reading, so an oversized picture is never loaded into
             // memory.
@@ -133,7 +133,7 @@ public static class ClipboardCapture
                 return (null, null, $"a picture of {size} bytes on the clipboard, more than {itemBytes}");
             var bytes = contents.Read(actual);
             // An empty read moves on to the next candidate format.
-            if (bytes is { Length: > 0 }) return (bytes, isPng ? "PNG" : candidate, null);
+            if (bytes is { Length: > 0 }) return (bytes, isPng ? ClipFormats.Png : candidate, null);
         }
         return (null, null, null);
     }
@@ -144,9 +144,9 @@ public static class ClipboardCapture
     {
         foreach (var format in contents.Formats)
         {
-            if (format.Equals("ExcludeClipboardContentFromMonitorProcessing", StringComparison.OrdinalIgnoreCase)
-                || format.Equals("Clipboard Viewer Ignore", StringComparison.OrdinalIgnoreCase)) return true;
-            if (!format.Equals("CanIncludeInClipboardHistory", StringComparison.OrdinalIgnoreCase)) continue;
+            if (format.Equals(ClipFormats.ExcludeFromMonitoring, StringComparison.OrdinalIgnoreCase)
+                || format.Equals(ClipFormats.ViewerIgnore, StringComparison.OrdinalIgnoreCase)) return true;
+            if (!format.Equals(ClipFormats.CanIncludeInHistory, StringComparison.OrdinalIgnoreCase)) continue;
             var bytes = contents.Read(format);
             // Data that is missing or shorter than a DWORD counts as excluded, the same as zero.
             if (bytes is null || bytes.Length < 4 || BinaryPrimitives.ReadUInt32LittleEndian(bytes) == 0) return true;
@@ -225,20 +225,20 @@ public static class ClipboardCapture
             case ClipKind.Text or ClipKind.RichText:
                 // The terminating NUL is what the clipboard expects, and Utf16 strips it again on
                 // capture.
-                formats.Add(new("CF_UNICODETEXT", Encoding.Unicode.GetBytes(item.Text + "\0")));
+                formats.Add(new(ClipFormats.UnicodeText, Encoding.Unicode.GetBytes(item.Text + "\0")));
                 // The RTF is written with the same encoding it was read with, so the bytes come
                 // back as they were.
-                if (item.Rtf is not null) formats.Add(new("Rich Text Format", Encoding.Latin1.GetBytes(item.Rtf + "\0")));
-                if (item.Html is not null) formats.Add(new("HTML Format", Encoding.UTF8.GetBytes(item.Html + "\0")));
+                if (item.Rtf is not null) formats.Add(new(ClipFormats.Rtf, Encoding.Latin1.GetBytes(item.Rtf + "\0")));
+                if (item.Html is not null) formats.Add(new(ClipFormats.Html, Encoding.UTF8.GetBytes(item.Html + "\0")));
                 if (item.Picture is not null)
                 {
                     var png = picture(item);
                     if (png is { Length: > 0 })
                     {
-                        formats.Add(new("PNG", png));
+                        formats.Add(new(ClipFormats.Png, png));
                         // PNG first for targets that keep the alpha channel; CF_DIB for the older ones.
                         var dib = pictures.ToDib(png);
-                        if (dib is not null) formats.Add(new("CF_DIB", dib));
+                        if (dib is not null) formats.Add(new(ClipFormats.Dib, dib));
                     }
                 }
                 break;
@@ -246,17 +246,17 @@ public static class ClipboardCapture
                 var png2 = picture(item);
                 // A picture item without bytes leaves nothing to paste.
                 if (png2 is not { Length: > 0 }) return null;
-                formats.Add(new("PNG", png2));
+                formats.Add(new(ClipFormats.Png, png2));
                 var dib2 = pictures.ToDib(png2);
-                if (dib2 is not null) formats.Add(new("CF_DIB", dib2));
+                if (dib2 is not null) formats.Add(new(ClipFormats.Dib, dib2));
                 break;
             case ClipKind.Files:
                 // A file item without paths leaves nothing to paste.
                 if (item.Files is not { Count: > 0 }) return null;
-                formats.Add(new("CF_HDROP", FileDrop(item.Files)));
+                formats.Add(new(ClipFormats.Files, FileDrop(item.Files)));
                 // The effect a file manager reads next to the list: 1 is copy, 2 would also move
                 // the source away.
-                formats.Add(new("Preferred DropEffect", [1, 0, 0, 0]));
+                formats.Add(new(ClipFormats.PreferredDropEffect, [1, 0, 0, 0]));
                 break;
         }
         return formats;

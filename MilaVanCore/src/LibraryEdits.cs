@@ -113,7 +113,7 @@ public static class LibraryEdits {
             string next = stem + number.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(digits, '0');
             // The length only grows as the number counts up, so once past 32 no later candidate
             // fits and the loop ends here.
-            if (Abbreviations.Length(next) > 32) { return ""; }
+            if (Abbreviations.Length(next) > Abbreviations.MaximumLength) { return ""; }
             if (!taken.Contains(next)) { return next; }
             number++;
         }

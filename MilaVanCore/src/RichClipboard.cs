@@ -79,7 +79,7 @@ public static class RichClipboard
             {
                 // The list call moves index past every paragraph it renders, so the loop always
                 // advances.
-                List(html, document, ref index, Math.Clamp(paragraphs[index].Level, 0, 8));
+                List(html, document, ref index, Math.Clamp(paragraphs[index].Level, 0, RichText.MaxLevel));
                 wrote = false;
             }
         }
@@ -133,7 +133,7 @@ public static class RichClipboard
             html.Append(kind == RichList.Number ? "</ol>" : "</ul>");
     }
 
-    private static int Level(RichParagraph paragraph) => Math.Clamp(paragraph.Level, 0, 8);
+    private static int Level(RichParagraph paragraph) => Math.Clamp(paragraph.Level, 0, RichText.MaxLevel);
 
     private static void Inline(StringBuilder html, RichParagraph paragraph, RichDocument document)
     {
@@ -297,8 +297,8 @@ public static class RichClipboard
                         && (forRtf == null ? authored : forRtf(authored)) is { Data: { } image } converted
                     && converted.Type switch
                     {
-                        "image/png" => "\\pngblip",
-                        "image/jpeg" => "\\jpegblip",
+                        Pictures.Png => "\\pngblip",
+                        Pictures.Jpeg => "\\jpegblip",
                         _ => null
                     } is { } blip:
                     {

@@ -284,7 +284,7 @@ namespace MilaVan.Core
                 _list = container?.Name == "ol" ? RichList.Number : RichList.Bullet;
                 // Nesting depth gives the level, held between 0 and 8: an item inside three lists
                 // is level 2.
-                _level = Math.Clamp(_open.Count(f => f.Name is "ul" or "ol") - 1, 0, 8);
+                _level = Math.Clamp(_open.Count(f => f.Name is "ul" or "ol") - 1, 0, RichText.MaxLevel);
             }
             // Inside an item still open, that item's list applies again;
             // failing that we are back in ordinary text.
@@ -328,7 +328,7 @@ namespace MilaVan.Core
                 string header = src[5..comma].ToLowerInvariant();
                 if (!header.EndsWith(";base64", StringComparison.Ordinal)) return;
                 // "image/jpg" is accepted as a spelling of "image/jpeg".
-                string type = header[..^7] == "image/jpg" ? "image/jpeg" : header[..^7];
+                string type = header[..^7] == "image/jpg" ? Pictures.Jpeg : header[..^7];
                 if (!Pictures.IsType(type)) return;
                 byte[] bytes;
                 // Line breaks and spaces inside the base64 are removed first; any other malformed
@@ -342,7 +342,7 @@ namespace MilaVan.Core
                 // The size cap is checked only after decoding and the signature test, so an
                 // oversized picture still costs its decode; it is counted in the reading's
                 // too-large total rather than dropped silently.
-                if (bytes.Length > 5 * 1024 * 1024) { _tooLarge++; return; }
+                if (bytes.Length > Pictures.MaxBytes) { _tooLarge++; return; }
                 RichPicture picture = RichPicture.Of(bytes, found);
                 // A picture with the same id is stored once, while each occurrence still gets its
                 // own run.
@@ -357,7 +357,7 @@ namespace MilaVan.Core
                     if (Dimension(attributes, "height") is null && Dimension(attributes, "width") is { } across) height = across * (double)shown.Height / shown.Width;
                 }
                 // Scaling keeps the ratio: 1200 by 800 becomes 600 by 800 * 600 / 1200 = 400.
-                if (width > 600) { height = height * 600 / width; width = 600; }
+                if (width > Pictures.MaxShownWidth) { height = height * Pictures.MaxShownWidth / width; width = Pictures.MaxShownWidth; }
                 _runs.Add(new PictureRun(picture.NewId, (int)Math.Round(width, MidpointRounding.AwayFromZero), (int)Math.Round(height, MidpointRounding.AwayFromZero)));
             }
             // A whole-pixel width or height, under the tag's style or as the

@@ -71,7 +71,7 @@ public sealed class RichFormatV1 : IRichSnippetStorage
             // uses.
             int level = list != RichList.None && element.TryGetProperty("level", out JsonElement stored2) &&
                         stored2.ValueKind == JsonValueKind.Number && stored2.TryGetInt32(out int level2)
-                ? Math.Clamp(level2, 0, 8) : 0;
+                ? Math.Clamp(level2, 0, RichText.MaxLevel) : 0;
             List<RichRun> runs = new();
             if (element.TryGetProperty("runs", out JsonElement stored1) && stored1.ValueKind == JsonValueKind.Array)
             {
@@ -103,7 +103,7 @@ public sealed class RichFormatV1 : IRichSnippetStorage
             {
                 writer.WriteString("list", paragraph.List == RichList.Bullet ? "bullet" : "number");
                 // The level is kept within range.
-                if (paragraph.Level > 0) writer.WriteNumber("level", Math.Clamp(paragraph.Level, 0, 8));
+                if (paragraph.Level > 0) writer.WriteNumber("level", Math.Clamp(paragraph.Level, 0, RichText.MaxLevel));
             }
             writer.WriteStartArray("runs");
             foreach (RichRun content in paragraph.Runs)
@@ -178,7 +178,7 @@ public sealed class RichFormatV1 : IRichSnippetStorage
         if (element.TryGetProperty("data", out JsonElement stored) && stored.ValueKind == JsonValueKind.String)
         {
             // Decoded data over 5 MiB (5,242,880 bytes) is rejected.
-            if (!stored.TryGetBytesFromBase64(out byte[]? data) || data.Length > 5_242_880L) return null;
+            if (!stored.TryGetBytesFromBase64(out byte[]? data) || data.Length > Pictures.MaxBytes) return null;
             // The type is taken from the bytes themselves rather than from the label
             // the file was written with.
             if (Pictures.TypeOf(data) is not { } actual) return null;

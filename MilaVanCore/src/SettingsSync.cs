@@ -227,7 +227,7 @@ public sealed class SettingsSyncEngine : IDisposable
         if (!_state.Enabled || string.IsNullOrEmpty(_state.Folder) || !Directory.Exists(_state.Folder)) return;
         try
         {
-            var settings = Path.Combine(_state.Folder, "BelsaRel Settings");
+            var settings = Path.Combine(_state.Folder, SettingsFile.Folder);
             Directory.CreateDirectory(settings);
             _watcher = new FileSystemWatcher(settings, _appId + ".json")
             {

@@ -32,7 +32,7 @@ public static class Website
     public static string Url(Page page, CultureInfo culture) => Url(page, Folder(culture));
 
     /** The coffee section of the home page, in the reader's language */
-    public static string CoffeeUrl(CultureInfo culture) => Folder(culture) is { } folder ? $"{Home}/{folder}/#coffee" : "https://product-site.example/#coffee";
+    public static string CoffeeUrl(CultureInfo culture) => Folder(culture) is { } folder ? $"{Home}/{folder}/#coffee" : $"{Home}/#coffee";
 
     public static string Url(Page page, string? folder)
     {
@@ -45,7 +45,7 @@ public static class Website
             Page.Download => $"{Product}/download",
             _ => "support"
         };
-        return folder is null ? $"https://product-site.example/{path}" : $"{Home}/{folder}/{path}";
+        return folder is null ? $"{Home}/{path}" : $"{Home}/{folder}/{path}";
     }
 
     /** The languages the site serves in a folder of their own */
