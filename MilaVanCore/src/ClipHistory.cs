@@ -84,7 +84,7 @@ public static class ClipHistoryRules
     {
         List<ClipItem> kept = [];
         List<ClipItem> expired = [];
-        int shouldKeep = 0;
+        int unpinnedKept = 0;
         // A zero or negative item count still keeps one unpinned item; day limits ignore Items and
         // use the fixed cap instead.
         int cap = limit.ByDays ? ClipLimit.MostByDays : Math.Max(1, limit.Items);
@@ -102,10 +102,10 @@ public static class ClipHistoryRules
             }
             // Pinned items never count toward the cap, so ten pinned plus a cap of 10 still keeps
             // ten unpinned items.
-            if (shouldKeep < cap && item.Copied >= cutoff)
+            if (unpinnedKept < cap && item.Copied >= cutoff)
             {
                 kept.Add(item);
-                shouldKeep++;
+                unpinnedKept++;
             }
             else
             {

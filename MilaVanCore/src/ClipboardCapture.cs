@@ -95,12 +95,12 @@ public static class ClipboardCapture
             if (text.Trim().Length > 0)
             {
                 // A picture copied together with the text is kept alongside it.
-                var outRtf = Rich(contents, rich, Encoding.Latin1);
-                var outHtml = Rich(contents, html, Encoding.UTF8);
+                var rtfText = Rich(contents, rich, Encoding.Latin1);
+                var htmlText = Rich(contents, html, Encoding.UTF8);
                 var withPicture = Picture(contents, Named, limits);
                 return new(new ClipCapture(
-                        outRtf is null && outHtml is null ? ClipKind.Text : ClipKind.RichText,
-                        text, outRtf, outHtml, PictureData: withPicture.Data, PictureFormat: withPicture.Format),
+                        rtfText is null && htmlText is null ? ClipKind.Text : ClipKind.RichText,
+                        text, rtfText, htmlText, PictureData: withPicture.Data, PictureFormat: withPicture.Format),
                     ClipSkip.None);
             }
         }
@@ -243,12 +243,12 @@ public static class ClipboardCapture
                 }
                 break;
             case ClipKind.Picture:
-                var png2 = picture(item);
+                var picturePng = picture(item);
                 // A picture item without bytes leaves nothing to paste.
-                if (png2 is not { Length: > 0 }) return null;
-                formats.Add(new(ClipFormats.Png, png2));
-                var dib2 = pictures.ToDib(png2);
-                if (dib2 is not null) formats.Add(new(ClipFormats.Dib, dib2));
+                if (picturePng is not { Length: > 0 }) return null;
+                formats.Add(new(ClipFormats.Png, picturePng));
+                var pictureDib = pictures.ToDib(picturePng);
+                if (pictureDib is not null) formats.Add(new(ClipFormats.Dib, pictureDib));
                 break;
             case ClipKind.Files:
                 // A file item without paths leaves nothing to paste.

@@ -278,7 +278,7 @@ public static class LibraryEdits {
         }
 
         List<Snippet> snippets = library.Snippets.ToList();
-        int imported_ = 0, kept = 0;
+        int added = 0, kept = 0;
         foreach (Snippet snippet in imported.Snippets) {
             // A snippet with no group, or a group that is not in the import, arrives with no
             // group.
@@ -294,7 +294,7 @@ public static class LibraryEdits {
                 // The newer one wins, and only one whose abbreviation is free takes its place.
                 if (incoming.Modified > snippets[existing].Modified
                     && Abbreviations.Check(incoming.Abbreviation, snippets, incoming.Id) == AbbreviationProblem.None) {
-                    snippets[existing] = incoming; imported_++;
+                    snippets[existing] = incoming; added++;
                 } else { kept++; }
                 continue;
             }
@@ -303,7 +303,7 @@ public static class LibraryEdits {
             if (incoming.Abbreviation.Length > 0 && snippets.Any(s => s.Abbreviation == incoming.Abbreviation)) {
                 kept++; continue;
             }
-            snippets.Add(incoming); imported_++;
+            snippets.Add(incoming); added++;
         }
 
         // A snippet or group that is here again is no longer recorded as deleted.
@@ -311,7 +311,7 @@ public static class LibraryEdits {
         return new(library with {
             Groups = groups, Snippets = snippets,
             Deleted = library.Deleted.Where(t => !ids.Contains(t.Id)).ToList(),
-        }, imported_, kept);
+        }, added, kept);
     }
 
     /// <summary>

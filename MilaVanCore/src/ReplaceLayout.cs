@@ -74,11 +74,11 @@ public static class ReplaceLayout
     {
         if (before is null && after is null)
             return null;
-        (string[] lines, int opCursorLine, int opCursorColumn) = Split(text);
+        (string[] lines, int sceneCursorLine, int sceneCursorColumn) = Split(text);
         // With no cursor offset the caret is taken to rest after the last character of the last
         // line.
-        int cursorLine = opCursorLine < 0 ? lines.Length - 1 : opCursorLine;
-        int cursorColumn = opCursorLine < 0 ? lines[^1].Length : opCursorColumn;
+        int cursorLine = sceneCursorLine < 0 ? lines.Length - 1 : sceneCursorLine;
+        int cursorColumn = sceneCursorLine < 0 ? lines[^1].Length : sceneCursorColumn;
         double pad = abbreviation.Length == 0 ? 0 : measure(abbreviation);
         var sceneLines = new SceneLine[lines.Length];
         double lineHeight, origin, firstX, restX;
@@ -123,6 +123,6 @@ public static class ReplaceLayout
             ? anchor.X - pad
             : firstX;
         return new ReplaceScene(abbreviation, sceneCaretX, sceneLines, lineHeight, fontSize,
-            measure, opCursorLine, opCursorColumn);
+            measure, sceneCursorLine, sceneCursorColumn);
     }
 }

@@ -572,10 +572,10 @@ public static class ReplaceMotion
                 // Over the first fifth of the round the pill only grows around the abbreviation
                 // and tints it; no expansion is drawn yet.
                 double grow = EaseOut(t / 0.2);
-                Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha((int)(60 * grow)))
+                Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha(60 * grow))
                 {
                     X = left, Y = top, Width = small, Height = smallHeight, Corner = 10 * k,
-                    Stroke = 2 * k, StrokeOpacity = Alpha((int)(255 * grow)),
+                    Stroke = 2 * k, StrokeOpacity = Alpha(255 * grow),
                 });
                 Abbreviation(1, grow);
                 return;
@@ -586,10 +586,10 @@ public static class ReplaceMotion
             double x = left + (right - left) * bounce, width = small + (full - small) * bounce;
             double height = smallHeight + (fullHeight - smallHeight) * bounce;
             // The pill's fill never fades below 8 of 255, so a faint frame stays until the end.
-            Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha((int)(40 * fade) + 8))
+            Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha(40 * fade + 8))
             {
                 X = x, Y = top, Width = width, Height = height, Corner = 12 * k,
-                Stroke = 2 * k, StrokeOpacity = Alpha((int)(200 * fade)),
+                Stroke = 2 * k, StrokeOpacity = Alpha(200 * fade),
             });
 
             double step = Stagger(0.05);
@@ -667,7 +667,7 @@ public static class ReplaceMotion
                 double size = 1 + 0.5 * Math.Sin(progress * Math.PI);
                 // The abbreviation's alpha is the larger of a fade over its first quarter and a
                 // drop over 0.2 to 0.26, so it is gone once both reach zero.
-                double alpha = Math.Max(Alpha((int)(255 * (1 - progress))), 1 - Math.Min(1, Seg(t, 0.2, 0.32) * 2));
+                double alpha = Math.Max(Alpha(255 * (1 - progress)), 1 - Math.Min(1, Seg(t, 0.2, 0.32) * 2));
                 if (alpha > 0)
                 {
                     Add(new ReplaceSprite(ReplacePart.Text, ReplacePaint.Violet, alpha)
@@ -681,7 +681,7 @@ public static class ReplaceMotion
             if (t > 0.08 && t < 0.6)
             {
                 double progress = Seg(t, 0.08, 0.6);
-                double alpha = Alpha((int)(255 * (1 - progress)));
+                double alpha = Alpha(255 * (1 - progress));
                 // Every spark is drawn twice, blurred then sharp, giving each a soft glow under a
                 // crisp dot.
                 foreach (bool blurred in new[] { true, false })
@@ -746,7 +746,7 @@ public static class ReplaceMotion
 
                 if (shown < 1)
                 {
-                    Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha((int)(70 * (1 - shown))))
+                    Add(new ReplaceSprite(ReplacePart.Box, ReplacePaint.Violet, Alpha(70 * (1 - shown)))
                         { X = line.X, Y = top, Width = Band, Height = height });
                 }
             }
@@ -771,7 +771,7 @@ public static class ReplaceMotion
             // The seed changes only 60 times across the round, so the scrambled glyphs hold still
             // for a sixtieth of the round and the same t always draws the same glyphs, which keeps
             // scrubbing repeatable.
-            PythonRandom random = new((uint)(int)(t * 60));
+            PythonRandom random = new((uint)(t * 60));
             if (t < 0.1)
             {
                 Abbreviation(1);
@@ -887,7 +887,7 @@ public static class ReplaceMotion
             {
                 double depart = EaseOut(Math.Min(1, t / 0.25));
                 double alpha = Math.Max(
-                    Alpha((int)(255 * (1 - depart))), 1 - settle);
+                    Alpha(255 * (1 - depart)), 1 - settle);
                 if (alpha > 0)
                 {
                     Add(new ReplaceSprite(ReplacePart.Text, ReplacePaint.Violet, alpha)

@@ -212,17 +212,15 @@ public static class RichClipboard
     /// this is the one place the UTF-8 of the fragment is taken.</summary>
     public static string HtmlFormat(string fragment)
     {
-        var utf8 = Encoding.UTF8;
-        const string header = HtmlHeader;
         // Formatting with zeros gives the real header length, because the ten-digit padding keeps
         // the length fixed.
-        var start = utf8.GetByteCount(string.Format(CultureInfo.InvariantCulture, header, 0, 0, 0, 0));
+        var start = Encoding.UTF8.GetByteCount(string.Format(CultureInfo.InvariantCulture, HtmlHeader, 0, 0, 0, 0));
         // The offsets are UTF-8 byte counts, not character counts, so non-ASCII text still lines
         // up.
         var startFragment = start + Encoding.UTF8.GetByteCount(HtmlBefore);
         var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
         var end = endFragment + Encoding.UTF8.GetByteCount(HtmlAfter);
-        return string.Format(CultureInfo.InvariantCulture, header, start, end, startFragment, endFragment)
+        return string.Format(CultureInfo.InvariantCulture, HtmlHeader, start, end, startFragment, endFragment)
             + HtmlBefore + fragment + HtmlAfter;
     }
 

@@ -71,8 +71,7 @@ namespace MilaVan.Core
                 // the next character.
                 if (q == p) { s.Text("<"); i++; continue; }
                 string name = html[p..q].ToLowerInvariant();
-                var (attributes, next2, selfClosing) = Attributes(html, q);
-                i = next2;
+                (var attributes, i, var selfClosing) = Attributes(html, q);
                 // Attributes are still parsed on a close tag so the index moves past its '>'.
                 if (close) { s.End(name); continue; }
                 if (Skipped.Contains(name) && !selfClosing)

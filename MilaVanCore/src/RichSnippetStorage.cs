@@ -69,13 +69,13 @@ public sealed class RichFormatV1 : IRichSnippetStorage
             RichList list = String(element, "list") switch { "bullet" => RichList.Bullet, "number" => RichList.Number, _ => RichList.None };
             // The level is only read for list paragraphs and is held to 0..8, the same range Write
             // uses.
-            int level = list != RichList.None && element.TryGetProperty("level", out JsonElement stored2) &&
-                        stored2.ValueKind == JsonValueKind.Number && stored2.TryGetInt32(out int level2)
-                ? Math.Clamp(level2, 0, RichText.MaxLevel) : 0;
+            int level = list != RichList.None && element.TryGetProperty("level", out JsonElement storedLevel) &&
+                        storedLevel.ValueKind == JsonValueKind.Number && storedLevel.TryGetInt32(out int levelNumber)
+                ? Math.Clamp(levelNumber, 0, RichText.MaxLevel) : 0;
             List<RichRun> runs = new();
-            if (element.TryGetProperty("runs", out JsonElement stored1) && stored1.ValueKind == JsonValueKind.Array)
+            if (element.TryGetProperty("runs", out JsonElement storedRuns) && storedRuns.ValueKind == JsonValueKind.Array)
             {
-                foreach (JsonElement run in stored1.EnumerateArray())
+                foreach (JsonElement run in storedRuns.EnumerateArray())
                 {
                     // Runs that are neither text nor a non-empty picture name are skipped rather
                     // than failing the paragraph.

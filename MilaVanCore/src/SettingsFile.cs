@@ -42,8 +42,8 @@ public sealed record SettingsFile(JsonObject Root, DateTimeOffset Modified)
         // this app and carry a readable "modified" string. "settings" and "system_settings" may be
         // missing but not be anything other than an object.
         if (node is not JsonObject root
-            || root["format"] is not JsonValue format
-            || !format.TryGetValue(out int format_) || format_ is < 1 or > Format
+            || root["format"] is not JsonValue formatValue
+            || !formatValue.TryGetValue(out int format) || format is < 1 or > Format
             || root["app"]?.GetValueKind() != JsonValueKind.String || root["app"]!.GetValue<string>() != appId
             || root["modified"]?.GetValueKind() != JsonValueKind.String
             || !DateTimeOffset.TryParse(root["modified"]!.GetValue<string>(),

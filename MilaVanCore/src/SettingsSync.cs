@@ -185,7 +185,7 @@ public sealed class SettingsSyncEngine : IDisposable
             File.WriteAllText(temp, json, new UTF8Encoding(false));
             File.Move(temp, path, true);            /** Same folder, so the folder's own app picks up only a finished file */
         }
-        catch (Exception at) when (at is IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             SetStatus(SettingsSyncStatus.WaitingForFolder);     /** Dropbox holds a file for a moment - the next write or the timer tries again */
             WriteLater();

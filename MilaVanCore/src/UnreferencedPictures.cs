@@ -58,10 +58,10 @@ public sealed class UnreferencedPictures
             using var json = JsonDocument.Parse(File.ReadAllText(path, Encoding.UTF8));
             var root = json.RootElement;
             if (root.TryGetProperty("folder", out var folder) && folder.ValueKind == JsonValueKind.String) data.Folder = folder.GetString();
-            if (root.TryGetProperty("unreferenced", out var these) && these.ValueKind == JsonValueKind.Object)
-                foreach (var some in these.EnumerateObject())
-                    if (Pictures.IsFileName(some.Name) && LibraryFile.ParseDate(some.Value.ValueKind is JsonValueKind.String ? some.Value.GetString() : null) is { } at)
-                        data._since[some.Name] = at;
+            if (root.TryGetProperty("unreferenced", out var unreferenced) && unreferenced.ValueKind == JsonValueKind.Object)
+                foreach (var entry in unreferenced.EnumerateObject())
+                    if (Pictures.IsFileName(entry.Name) && LibraryFile.ParseDate(entry.Value.ValueKind is JsonValueKind.String ? entry.Value.GetString() : null) is { } at)
+                        data._since[entry.Name] = at;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
         return data;
