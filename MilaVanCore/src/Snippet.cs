@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace MilaVan.Core;
 
 /// <summary>
-/// One snippet of the memo. Fields this build does not know are kept in <see cref="Extra"/>;
+/// One snippet of the library. Fields this build does not know are kept in <see cref="Extra"/>;
 /// <see cref="Rich"/> is the formatted body when there is one, with <see cref="Text"/> its plain form.
 /// </summary>
 public sealed record Snippet(

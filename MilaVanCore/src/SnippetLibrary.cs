@@ -6,9 +6,9 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 
 /// <summary>
-/// The memo file - one JSON file the two apps share. The top level and each snippet keep the
+/// The library file - one JSON file the two apps share. The top level and each snippet keep the
 /// fields they do not know in <see cref="Extra"/> (written back untouched), so a newer
-/// version's memo survives a trip through this one.
+/// version's library survives a trip through this one.
 /// </summary>
 public sealed record SnippetLibrary(
 	int Version,
@@ -20,10 +20,10 @@ public sealed record SnippetLibrary(
 	/// <summary>Snippet ids compare ignoring letter case.</summary>
 	public static readonly StringComparer Ids = StringComparer.OrdinalIgnoreCase;
 
-	/// <summary>The memo version this build reads and writes.</summary>
+	/// <summary>The library version this build reads and writes.</summary>
 	public const int CurrentVersion = 1;
 
-	/// <summary>An empty memo, for a file that is missing or unreadable.</summary>
+	/// <summary>An empty library, for a file that is missing or unreadable.</summary>
 	public static SnippetLibrary Empty { get; } = new(CurrentVersion, [], [], [], null);
 
 	/// <summary>
@@ -40,7 +40,7 @@ public sealed record SnippetLibrary(
 	public static string NewId() => Guid.NewGuid().ToString("D").ToUpperInvariant();
 
 	/// <summary>
-	/// Rounds a moment down to a whole second. savedAt is written down to the second, so a
+	/// Rounds a moment down to a whole second. Dates are written down to the second, so a
 	/// moment that keeps finer detail could never equal the one read back.
 	/// </summary>
 	public static DateTimeOffset Stamp(DateTimeOffset moment)
@@ -53,12 +53,12 @@ public sealed record SnippetLibrary(
 }
 
 /// <summary>
-/// Reading and writing the memo file.
+/// Reading and writing the library file.
 /// </summary>
 public static class LibraryFile
 {
 	/// <summary>
-	/// Reads a memo. Anything that is not JSON with a snippet array is rejected; snippets,
+	/// Reads a library. Anything that is not JSON with a snippet array is rejected; snippets,
 	/// groups and deletions without an id are skipped.
 	/// </summary>
 	public static SnippetLibrary Parse(string json)
@@ -172,7 +172,7 @@ public static class LibraryFile
 		return extra;
 	}
 
-	/// <summary>Writes a memo in the file's own shape.</summary>
+	/// <summary>Writes a library in the file's own shape.</summary>
 	/// <param name="pictures">Where the library's pictures go.</param>
 	public static string Write(SnippetLibrary library, bool withDeleted = true, PictureStorage pictures = PictureStorage.Files)
 	{
@@ -240,7 +240,7 @@ public static class LibraryFile
 		return Encoding.UTF8.GetString(stream.ToArray()).Replace("\r\n", "\n", StringComparison.Ordinal) + "\n";
 	}
 
-	/// <summary>A moment, whole to the second, as the memo writes it: UTC, Z, whole seconds.</summary>
+	/// <summary>A moment, whole to the second, as the library writes it: UTC, Z, whole seconds.</summary>
 	public static string Date(DateTimeOffset moment) =>
 		SnippetLibrary.Stamp(moment).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
@@ -268,7 +268,7 @@ public static class LibraryFile
 	}
 }
 
-/// <summary>The outcome of merging a memo someone handed over.</summary>
+/// <summary>The outcome of merging a library someone handed over.</summary>
 public sealed record ImportResult(SnippetLibrary Library, int Added, int Skipped);
 
 /// <summary>
