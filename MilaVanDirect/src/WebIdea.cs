@@ -17,9 +17,9 @@ public static class WebIdea
     public static Uri Address(string app, string language, string install)
     {
         // Any language the site does not know is English.
-        string? one = Languages.FirstOrDefault(l => string.Equals(l, language, StringComparison.OrdinalIgnoreCase));
+        string? known = Languages.FirstOrDefault(l => string.Equals(l, language, StringComparison.OrdinalIgnoreCase));
         // Unknown or English languages get no folder; "zh-Hant" becomes "zh-hant/".
-        string folder = one is null or "en" ? "" : one.ToLowerInvariant() + "/";
+        string folder = known is null or "en" ? "" : known.ToLowerInvariant() + "/";
         // Only the app name is escaped; the install identifier after the hash is put in as it is.
         return new Uri($"https://belsarel.com/{folder}ideas/new?app={Uri.EscapeDataString(app)}#install={install}");
     }

@@ -17,9 +17,9 @@ public static class WebReview
     public static Uri Address(string page, string language, string install)
     {
         // Any language the site does not know is English.
-        string? one = Languages.FirstOrDefault(l => string.Equals(l, language, StringComparison.OrdinalIgnoreCase));
+        string? known = Languages.FirstOrDefault(l => string.Equals(l, language, StringComparison.OrdinalIgnoreCase));
         // Unknown or English languages get no folder; "pt-BR" becomes "pt-br/".
-        string folder = one is null or "en" ? "" : one.ToLowerInvariant() + "/";
+        string folder = known is null or "en" ? "" : known.ToLowerInvariant() + "/";
         // The install identifier is put in unescaped.
         return new Uri($"https://belsarel.com/{folder}{page}/review#install={install}");
     }
