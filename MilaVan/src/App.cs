@@ -75,7 +75,7 @@ public partial class App : System.Windows.Application
                 // Disposing the handle in OnExit ends this wait with ObjectDisposedException,
                 // which is the normal way out.
                 while (signal.WaitOne())
-                    Dispatcher.BeginInvoke(new System.Action(() => Library.LibraryView.ShowSingle()));
+                    Dispatcher.BeginInvoke(() => Library.LibraryView.ShowSingle());
             }
             catch (ObjectDisposedException)
             {
@@ -219,7 +219,7 @@ public partial class App : System.Windows.Application
             Expansion.ReplaceOverlay.WarmUp(Dispatcher);
         Engine.LineBreak = preferences.TypedLineBreak;
         // A pause with an expiry that has passed is nothing; resume by itself.
-        if (preferences.PausedUntil is { } until && !preferences.IsPaused)
+        if (preferences.PausedUntil is not null && !preferences.IsPaused)
             preferences.PausedUntil = null;
         // Listens only while switched on and not paused.
         Engine.Listening = preferences.ExpandAbbreviations && !preferences.IsPaused;
@@ -339,7 +339,7 @@ public partial class App : System.Windows.Application
         // The miss callback can run off the UI thread, so the copy is marshalled back to the
         // dispatcher.
         engine.Insert(snippet, target, missed => Dispatcher.BeginInvoke(
-            new System.Action(() => Copy(missed))));
+            () => Copy(missed)));
     }
 
     private void Copy(Core.Snippet snippet)
@@ -459,7 +459,7 @@ public partial class App : System.Windows.Application
     {
         Log(e.Exception);
         MessageDialog.Show(
-            $"{e.Exception.Message}",
+            e.Exception.Message,
             MilaVan.Resources.Strings.App_UnexpectedErrorTitle,
             System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         // Marking it handled keeps the tray application running after the dialog is dismissed.

@@ -226,8 +226,7 @@ internal sealed class ClipboardHistoryService : IDisposable
 		// signals that no paste happened, and the method returns true.
 		if (!_target.Reachable(window))
 		{
-			var left = _clipboard.Put(formats);
-			if (left is null)
+			if (_clipboard.Put(formats) is null)
 			{
 				return Fail();
 			}

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.IO;
 using MilaVan.Core;
-using IImaging = MilaVan.Core.IClipPictures;
 
 namespace MilaVan.ClipboardHistory;
 
@@ -12,7 +11,7 @@ namespace MilaVan.ClipboardHistory;
 /// decoded. Anything it cannot read, or that would decode into too many pixels, comes back as
 /// nothing.
 /// </summary>
-internal sealed class ClipboardPictures : IImaging
+internal sealed class ClipboardPictures : IClipPictures
 {
     /// <summary>
     /// The most pixels a decoded page may have. A picture from another program can claim any size
@@ -33,7 +32,7 @@ internal sealed class ClipboardPictures : IImaging
         // or decode it comes back as nothing rather than as an exception.
         try
         {
-            return format == "PNG" ? Png(data) : FromDib(data);
+            return format == ClipFormats.Png ? Png(data) : FromDib(data);
         }
         catch
         {

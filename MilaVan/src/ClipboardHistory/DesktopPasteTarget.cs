@@ -23,11 +23,11 @@ internal sealed class DesktopPasteTarget : IPasteTarget
     public nint Foreground() => Native.GetForegroundWindow();
 
     // Shift, Ctrl, Alt and the left and right Windows keys.
-    private static readonly int[] modifier = { 0x10, 0x11, 0x12, 0x5B, 0x5C };
+    private static readonly int[] ModifierKeyCodes = { 0x10, 0x11, 0x12, 0x5B, 0x5C };
 
     public bool ModifiersDown()
     {
-        foreach (var key in modifier)
+        foreach (var key in ModifierKeyCodes)
         {
             // The high bit of GetAsyncKeyState means the key is held now. A held modifier would
             // turn the paste keys into some other shortcut.

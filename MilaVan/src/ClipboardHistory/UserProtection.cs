@@ -42,21 +42,21 @@ internal sealed class UserProtection : IHistoryProtection
             var mix = new Blob { Size = Entropy.Length, Data = entropy.AddrOfPinnedObject() };
             // No prompt is ever shown, as there may be no one to answer it.
             var done = protect
-                ? CryptProtectData(ref blob, null, ref mix, IntPtr.Zero, IntPtr.Zero, UiForbidden, out var sealed_)
-                : CryptUnprotectData(ref blob, IntPtr.Zero, ref mix, IntPtr.Zero, IntPtr.Zero, UiForbidden, out sealed_);
+                ? CryptProtectData(ref blob, null, ref mix, IntPtr.Zero, IntPtr.Zero, UiForbidden, out var output)
+                : CryptUnprotectData(ref blob, IntPtr.Zero, ref mix, IntPtr.Zero, IntPtr.Zero, UiForbidden, out output);
             // On failure Windows hands back no block, so there is nothing to free.
             if (!done) return null;
             try
             {
-                var bytes = new byte[sealed_.Size];
-                Marshal.Copy(sealed_.Data, bytes, 0, bytes.Length);
+                var bytes = new byte[output.Size];
+                Marshal.Copy(output.Data, bytes, 0, bytes.Length);
                 return bytes;
             }
             finally
             {
                 // Windows allocates the output block, and it has to be released with LocalFree
                 // once it is copied.
-                LocalFree(sealed_.Data);
+                LocalFree(output.Data);
             }
         }
         finally

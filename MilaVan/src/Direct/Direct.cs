@@ -89,7 +89,7 @@ public static class DirectApp {
         // one client with a 20 second timeout and 1 MiB response limit.
         Updates=new UpdateNotifier(new UpdateChecker(Http),isBusy) { InstallsAtOnce=installUpdateNow };
         Installs=new InstallCounter(Http,new InstallCountSettings()) { MachineId=InstallationId.MachineId };
-        Reviews=new Reviewer(new ReviewSender(ReviewSender.CreateClient()),new ReviewSettings(),"snippets");
+        Reviews=new Reviewer(new ReviewSender(ReviewSender.CreateClient()),new ReviewSettings(),WebReview.Page);
         Updates.Start(Stopping.Token);
         CountInstallationDaily();
         ListenForInstaller();
@@ -157,11 +157,11 @@ public static class DirectApp {
         try { quit=new EventWaitHandle(false,EventResetMode.AutoReset,QuitSignal); }
         catch(Exception) { return; }
         Application app=Application.Current;
-        EventWaitHandle events=quit;
+        EventWaitHandle signal=quit;
         new Thread(()=> {
             // The wait runs off the UI thread, so the quit is posted back to the dispatcher;
             // disposing the handle in Stop ends the wait with ObjectDisposedException.
-            try { if(events.WaitOne()) app.Dispatcher.BeginInvoke(QuitForInstaller); }
+            try { if(signal.WaitOne()) app.Dispatcher.BeginInvoke(QuitForInstaller); }
             catch(ObjectDisposedException) { }
         }) { IsBackground=true,Name="MilaVan installer listener" }.Start();
     }
@@ -177,7 +177,7 @@ internal sealed class ReviewSettings:IReviewSettings {
     public ReviewDraft Draft { get=>Preferences.Shared.ReviewDraft;set=>Preferences.Shared.ReviewDraft=value; }
 }
 internal static class InstallationIdSettings {
-    public static void SuggestFeature()=>ThisPC.Open(WebIdea.Address("snippets",AppLanguage.Code,InstallCounter.InstallFor(new InstallCountSettings(),InstallationId.MachineId)??""));
+    public static void SuggestFeature()=>ThisPC.Open(WebIdea.Address(WebIdea.App,AppLanguage.Code,InstallCounter.InstallFor(new InstallCountSettings(),InstallationId.MachineId)??""));
     public static UIElement[] Section() {
         // An empty string is shown when no installation ID is available.
         string id=InstallCounter.InstallFor(new InstallCountSettings(),InstallationId.MachineId)??"";
@@ -197,7 +197,7 @@ internal static class InstallationIdSettings {
         TextBlock note=SettingsKit.Footer("");
         // Only CountInstallation changes matter; the handler may be raised off the UI thread, so
         // the text update is marshalled to the note's dispatcher.
-        void Changed(object? sender,System.ComponentModel.PropertyChangedEventArgs e) {if(e.PropertyName != "CountInstallation") return;if(note.Dispatcher.CheckAccess()) Show();else note.Dispatcher.BeginInvoke(Show);}
+        void Changed(object? sender,System.ComponentModel.PropertyChangedEventArgs e) {if(e.PropertyName != nameof(Preferences.CountInstallation)) return;if(note.Dispatcher.CheckAccess()) Show();else note.Dispatcher.BeginInvoke(Show);}
         void Show()=>note.Text=counting()?Resources.Strings.Settings_InstallationIdNote:Resources.Strings.Settings_InstallationIdNote+" "+Resources.Strings.Settings_InstallationIdNeedsCount;
         settings.PropertyChanged+=Changed;
         // Removing before adding keeps a single subscription when the page is loaded again after
@@ -205,8 +205,8 @@ internal static class InstallationIdSettings {
         note.Loaded+=(_,_)=> { settings.PropertyChanged-=Changed;settings.PropertyChanged+=Changed;Show(); };
         note.Unloaded+=(_,_)=>settings.PropertyChanged-=Changed;
         Show();
-        Button review=SettingsKit.Button(Resources.Strings.Settings_WebReview,()=>open(WebReview.Address("snippets",AppLanguage.Code,install)));
-        Button idea=SettingsKit.Button(Resources.Strings.Idea_Suggest,()=>open(WebIdea.Address("snippets",AppLanguage.Code,install)));
+        Button review=SettingsKit.Button(Resources.Strings.Settings_WebReview,()=>open(WebReview.Address(WebReview.Page,AppLanguage.Code,install)));
+        Button idea=SettingsKit.Button(Resources.Strings.Idea_Suggest,()=>open(WebIdea.Address(WebIdea.App,AppLanguage.Code,install)));
         StackPanel actions=SettingsKit.Buttons(review,idea);
         actions.HorizontalAlignment=HorizontalAlignment.Left;
         actions.Margin=new(0,12,0,0);

@@ -61,7 +61,7 @@ internal sealed class SelfUpdate
         WindowHelpers.Present(window);
         try
         {
-            // No update key is handed over: the first commit holds none, so the signature check
+            // No update key is handed over: the source holds none, so the signature check
             // refuses every installer and the failure below is reported.
             var path = await new UpdateDownloader(Http).DownloadAsync(installer, Folder, new Progress<double>(done =>
             {

@@ -359,11 +359,11 @@ public sealed class UpdateNotifier
             updateNow.Style = accent;
         }
         // The update button shows only while an update is known.
-        void show()
+        void ShowUpdateButton()
         {
             updateNow.Visibility = Available is null ? Visibility.Collapsed : Visibility.Visible;
         }
-        show();
+        ShowUpdateButton();
         updateNow.Click += (_, _) =>
         {
             if (Available is not { } update)
@@ -415,7 +415,7 @@ public sealed class UpdateNotifier
             };
             // Runs after CheckAsync has stored or cleared the update, so the button follows the
             // new result.
-            show();
+            ShowUpdateButton();
             if (check.Status == UpdateStatus.Available)
             {
                 Show();

@@ -7,7 +7,7 @@ using static MilaVan.Foundation.Native;
 
 namespace MilaVan.Search;
 
-/// <summary>Placing and rounding a palette at the text caret (PickPanel, SearchPanel).</summary>
+/// <summary>Placing and rounding a palette at the text caret (ClipboardPanel, SearchPanel).</summary>
 internal static class CaretPanel
 {
     /// <summary>Room needed below the caret before the panel flips above it.</summary>
@@ -24,7 +24,7 @@ internal static class CaretPanel
         // SetWindowPos below needs the native handle; EnsureHandle returns the existing one if it
         // was already created.
         source.EnsureHandle();
-        var monitor = MonitorFromPoint(new POINT { X = at.X, Y = at.Y }, /*MONITOR_DEFAULTTONEAREST*/ 0x2);
+        var monitor = MonitorFromPoint(new POINT { X = at.X, Y = at.Y }, MONITOR_DEFAULTTONEAREST);
         // WPF 96-units → device px, per monitor
         double scale;
         if (GetDpiForMonitor(monitor, 0 /*MDT_EFFECTIVE_DPI*/, out uint dpiX, out _) == 0 && dpiX > 0)

@@ -198,12 +198,11 @@ public sealed class SearchPanel : Window
             Text = snippet.Name.Length > 0 ? snippet.Name : CsvImport.FirstLine(snippet.Text),
             FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis
         });
-        var preview = new TextBlock
+        text.Children.Add(new TextBlock
         {
             Text = Preview(snippet.Text), FontSize = 12, Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis
-        };
-        text.Children.Add(preview);
+        });
         grid.Children.Add(text);
         if (snippet.Abbreviation.Length > 0)
         {

@@ -20,7 +20,7 @@ public sealed class HotKeyManager : IDisposable
     /// <summary>
     /// WM_HOTKEY; wParam carries the id given to RegisterHotKey.
     /// </summary>
-    private const int IdHotKey = 0x0312;
+    private const int WmHotKey = 0x0312;
 
     private static HotKeyManager? s_shared;
     /// <summary>Shared, because the shortcut is one resource no matter how many places ask.</summary>
@@ -28,7 +28,7 @@ public sealed class HotKeyManager : IDisposable
 
     private readonly HwndSource _window;
     private HotKey? _shortcut;
-    private HotKey? _clipboardHistory;
+    private HotKey? _clipboardHistoryShortcut;
     private bool _registered;
     private bool _clipboardHistoryRegistered;
 
@@ -88,7 +88,7 @@ public sealed class HotKeyManager : IDisposable
     /// not a conflict, so switching the feature off never leaves a warning behind.</summary>
     public void RegisterClipboardHistory(HotKey? shortcut)
     {
-        _clipboardHistory = shortcut;
+        _clipboardHistoryShortcut = shortcut;
         if (_suspendCount > 0) return;
         if (_clipboardHistoryRegistered)
             Native.UnregisterHotKey(_window.Handle, ClipboardHistoryId);
@@ -131,7 +131,7 @@ public sealed class HotKeyManager : IDisposable
         if (_suspendCount == 0) return;
         if (--_suspendCount > 0) return;
         Register(_shortcut);
-        RegisterClipboardHistory(_clipboardHistory);
+        RegisterClipboardHistory(_clipboardHistoryShortcut);
     }
 
     private int _suspendCount;
@@ -146,12 +146,12 @@ public sealed class HotKeyManager : IDisposable
 
     private IntPtr WndProc(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (message == IdHotKey && wParam.ToInt32() == SearchId)
+        if (message == WmHotKey && wParam.ToInt32() == SearchId)
         {
             Pressed?.Invoke();
             handled = true;
         }
-        else if (message == IdHotKey && wParam.ToInt32() == ClipboardHistoryId)
+        else if (message == WmHotKey && wParam.ToInt32() == ClipboardHistoryId)
         {
             ClipboardHistoryPressed?.Invoke();
             handled = true;
