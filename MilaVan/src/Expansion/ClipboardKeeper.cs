@@ -104,10 +104,10 @@ internal sealed class ClipboardKeeper : IDisposable
                 return null;
 
             if (payload.Html is { } html)
-                _surface.Set(_html, Zero(Encoding.UTF8.GetBytes(html)));
+                _surface.Set(_html, NullTerminated(Encoding.UTF8.GetBytes(html)));
 
             if (payload.Rtf is { } rtf)
-                _surface.Set(_rtf, Zero(Encoding.ASCII.GetBytes(rtf)));
+                _surface.Set(_rtf, NullTerminated(Encoding.ASCII.GetBytes(rtf)));
 
             if (payload.Picture is { } picture)
             {
@@ -143,7 +143,7 @@ internal sealed class ClipboardKeeper : IDisposable
     /// <summary>
     /// Appends one zero byte, because HTML and RTF formats are read as null-terminated strings.
     /// </summary>
-    private static byte[] Zero(byte[] bytes)
+    private static byte[] NullTerminated(byte[] bytes)
     {
         var value = new byte[bytes.Length + 1];
         bytes.CopyTo(value, 0);

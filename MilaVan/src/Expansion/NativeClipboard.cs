@@ -66,8 +66,7 @@ internal sealed class NativeClipboard : IClipboardSurface, IDisposable
 
     public bool Set(uint format, byte[] data)
     {
-        // GMEM_MOVEABLE
-        var handle = Foundation.Native.GlobalAlloc(2, (uint)Math.Max(data.Length, 1));
+        var handle = Foundation.Native.GlobalAlloc(Foundation.Native.GmemMoveable, (uint)Math.Max(data.Length, 1));
         if (handle == nint.Zero)
             return false;
 

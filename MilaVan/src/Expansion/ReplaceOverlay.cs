@@ -56,7 +56,7 @@ internal sealed record TextStyle(Typeface Typeface, double Size, bool FromApp)
   {
     POINT point = new() { X = (int)caret.X, Y = (int)caret.Y };
     // Only the X DPI is used; a failed call or a zero gives 96.
-    return GetDpiForMonitor(MonitorFromPoint(point, MONITOR_DEFAULTTONEAREST), 0, out uint x, out _) == 0 && x > 0 ? (int)x : 96;
+    return GetDpiForMonitor(MonitorFromPoint(point, MONITOR_DEFAULTTONEAREST), 0, out uint x, out _) == 0 && x > 0 ? x : 96;
   }
 }
 
@@ -94,13 +94,13 @@ internal sealed class ReplaceOverlay : Window
   /// <summary>True once the text the app put down has been found and fitted.</summary>
   internal bool Matched { get; private set; }
 
-  /// <summary>Frames rendered, for the self-test.</summary>
+  /// <summary>Frames rendered.</summary>
   internal int Frames { get; private set; }
 
-  /// <summary>The frames the run animates, for the reel.</summary>
+  /// <summary>The frames the run animates.</summary>
   internal ReplaceStage Stage => _stage;
 
-  /// <summary>Where the window is, for the reel.</summary>
+  /// <summary>Where the window is.</summary>
   internal Rectangle Bounds => _bounds;
 
   ReplaceOverlay(EffectRequest request, ReplaceScene scene, StageColors colors, TextStyle style, Func<string, double> measure, Rectangle screen, System.Threading.ManualResetEventSlim ready)
@@ -475,11 +475,11 @@ internal sealed class ReplaceOverlay : Window
       return;
 
     //The caret now, to line the boxes up with, when there was one before.
-    CaretBox? window = _request.Before is null ? null : CaretFinder.System(_request.Window)?.Caret;
-    if (Fit(_request.Abbreviation, _stage.Scene.AbbreviationX, _request.Text, _style, _measure, boxes, window) is not (var scene, var wide, var matched))
+    CaretBox? caret = _request.Before is null ? null : CaretFinder.System(_request.Window)?.Caret;
+    if (Fit(_request.Abbreviation, _stage.Scene.AbbreviationX, _request.Text, _style, _measure, boxes, caret) is not (var scene, var mode, var matched))
       return;
     _measure = scene.Measure;
-    _stage.Mode = wide;
+    _stage.Mode = mode;
     Matched = matched;
     Use(scene);
   }
@@ -491,7 +491,7 @@ internal sealed class ReplaceOverlay : Window
   /// </remarks>
   internal static (ReplaceScene Scene, TextFormattingMode Mode, bool Matched)? Fit(string abbreviation, double abbreviationX, MilaVan.Core.Expansion text, TextStyle style, Func<string, double> measure, IReadOnlyList<System.Windows.Rect> boxes, CaretBox? caret = null)
   {
-    (string[] intended, int lineStart, int _) = ReplaceLayout.Split(text);
+    (string[] intended, int cursorLine, int _) = ReplaceLayout.Split(text);
     // A box count that differs from the intended line count means the boxes are not this text, so
     // no fit is made.
     if (boxes.Count != intended.Length)
@@ -499,12 +499,12 @@ internal sealed class ReplaceOverlay : Window
 
     //One vertical shift, not one per line: the app drew every inserted line from a single
     //baseline, so any band offset moves all of them alike.
-    System.Windows.Rect above = boxes[lineStart < 0 ? intended.Length - 1 : lineStart];
+    System.Windows.Rect cursorBox = boxes[cursorLine < 0 ? intended.Length - 1 : cursorLine];
     double dy = 0, dh = 0;
     if (caret is { } spot && spot.Height > 1)
     {
-      dy = spot.Y - above.Top;
-      dh = spot.Height - above.Height;
+      dy = spot.Y - cursorBox.Top;
+      dh = spot.Height - cursorBox.Height;
     }
     List<(double Left, double Top, double Height)> placed = boxes
         .Select(b => (b.Left, b.Top + dy, Math.Max(1, b.Height + dh)))
@@ -529,7 +529,7 @@ internal sealed class ReplaceOverlay : Window
     // Ideal mode.
     return ReplaceLayout.Boxed(abbreviation, abbreviationX, text, measure, style.Size, placed, style.TextHeight) is not { } picked
         ? null
-        : ((ReplaceScene Scene, TextFormattingMode Mode, bool Matched)?)(picked, TextFormattingMode.Ideal, false);
+        : (picked, TextFormattingMode.Ideal, false);
   }
 
   /// <summary>Uses the app's layout for the frames still to come.</summary>

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -13,7 +14,6 @@ using MilaVan.Foundation;
 using MilaVan.Resources;
 using MilaVan.Settings;
 using Microsoft.Win32;
-using PointerAutomation = System.Windows.Automation.AutomationProperties;
 using Wpf = System.Windows.Controls;
 
 namespace MilaVan.Library;
@@ -217,13 +217,13 @@ public sealed class LibraryView : Grid
 
         var add = new Wpf.Button { Content = new TextBlock { Text = "\uE710", Style = Ui.IconStyle, FontSize = 14 },
             ToolTip = Strings.Library_NewSnippet, Margin = new Thickness(0, 0, 8, 0) };
-        PointerAutomation.SetName(add, Strings.Library_NewSnippet);
+        AutomationProperties.SetName(add, Strings.Library_NewSnippet);
         add.Click += (_, _) => NewSnippet();
         panel.Children.Add(add);
 
         var more = new Wpf.Button { Content = new TextBlock { Text = "\uE712", Style = Ui.IconStyle, FontSize = 14 },
             ToolTip = Strings.TitleBar_More };
-        PointerAutomation.SetName(more, Strings.TitleBar_More);
+        AutomationProperties.SetName(more, Strings.TitleBar_More);
         more.Click += (_, _) =>
         {
             ContextMenu menu = MoreMenu();
@@ -273,7 +273,7 @@ public sealed class LibraryView : Grid
 
     FrameworkElement SearchBox()
     {
-        PointerAutomation.SetName(_search, Strings.Library_SearchPlaceholder);
+        AutomationProperties.SetName(_search, Strings.Library_SearchPlaceholder);
         var hint = new TextBlock { Text = Strings.Library_SearchPlaceholder, Opacity = 0.5, IsHitTestVisible = false,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
         // The hint is a separate text block drawn over the box, so it has to be hidden by hand as
@@ -299,7 +299,7 @@ public sealed class LibraryView : Grid
             Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
         content.Children.Add(new TextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center });
         var button = new Wpf.Button { Content = content };
-        PointerAutomation.SetName(button, title);
+        AutomationProperties.SetName(button, title);
         button.Click += (_, _) => action();
         return button;
     }
@@ -333,14 +333,14 @@ public sealed class LibraryView : Grid
         // renderings, even with the font inherited from the window.
         insertButton.FontFamily = new FontFamily("Segoe UI, Segoe Fluent Icons");
         insertButton.Click += (_, _) => InsertMenu(insertButton);
-        PointerAutomation.SetName(insertButton, Strings.Editor_Insert);
+        AutomationProperties.SetName(insertButton, Strings.Editor_Insert);
         DockPanel.SetDock(insertButton, Dock.Right);
         textHeader.Children.Add(insertButton);
         var formatButton = new Wpf.Button { Content = Strings.Editor_Format + "  \uE70D", Padding = new Thickness(10, 3, 10, 4),
             Margin = new Thickness(0, 0, 8, 0) };
         formatButton.FontFamily = new FontFamily("Segoe UI, Segoe Fluent Icons");
         formatButton.Click += (_, _) => FormatMenu(formatButton);
-        PointerAutomation.SetName(formatButton, Strings.Editor_Format);
+        AutomationProperties.SetName(formatButton, Strings.Editor_Format);
         DockPanel.SetDock(formatButton, Dock.Right);
         textHeader.Children.Add(formatButton);
         textHeader.Children.Add(new TextBlock { Text = Strings.Editor_Text, FontSize = 12, Opacity = 0.75,
@@ -360,9 +360,9 @@ public sealed class LibraryView : Grid
         dock.Children.Add(_text);
 
         // The labels are separate text blocks, so each box also gets its own accessible name.
-        PointerAutomation.SetName(_name, Strings.Editor_Name);
-        PointerAutomation.SetName(_abbreviation, Strings.Editor_Abbreviation);
-        PointerAutomation.SetName(_group, Strings.Editor_Group);
+        AutomationProperties.SetName(_name, Strings.Editor_Name);
+        AutomationProperties.SetName(_abbreviation, Strings.Editor_Abbreviation);
+        AutomationProperties.SetName(_group, Strings.Editor_Group);
 
         _name.TextChanged += (_, _) => Edited();
         _abbreviation.TextChanged += (_, _) => { ShowAbbreviationNote(); Edited(); };
@@ -440,7 +440,7 @@ public sealed class LibraryView : Grid
         var item = new ListBoxItem { Content = content, Tag = id, AllowDrop = true,
             HorizontalContentAlignment = HorizontalAlignment.Stretch };
         item.SetResourceReference(StyleProperty, "NavItem");
-        PointerAutomation.SetName(item, name);
+        AutomationProperties.SetName(item, name);
         // Only drags carrying snippet ids are accepted; files or text dragged from elsewhere show
         // no drop.
         item.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(DragFormat) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
@@ -573,7 +573,7 @@ public sealed class LibraryView : Grid
 
         var item = new ListBoxItem { Content = content, Tag = snippet,
             HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        PointerAutomation.SetName(item, DisplayName(snippet) + " " + snippet.Abbreviation);
+        AutomationProperties.SetName(item, DisplayName(snippet) + " " + snippet.Abbreviation);
 
         // Move to group, duplicate, export and delete act on the rows selected.
         var menu = new ContextMenu();
@@ -682,8 +682,8 @@ public sealed class LibraryView : Grid
             : Abbreviations.Check(shown, _store.Library.Snippets, _editing.Id);
         _abbreviationNote.Text = problem switch
         {
-            AbbreviationProblem.TooShort => string.Format(Strings.Editor_AbbreviationTooShort, 2),
-            AbbreviationProblem.TooLong => string.Format(Strings.Editor_AbbreviationTooLong, 32),
+            AbbreviationProblem.TooShort => string.Format(Strings.Editor_AbbreviationTooShort, Abbreviations.MinimumLength),
+            AbbreviationProblem.TooLong => string.Format(Strings.Editor_AbbreviationTooLong, Abbreviations.MaximumLength),
             AbbreviationProblem.HasSpace => Strings.Editor_AbbreviationSpace,
             AbbreviationProblem.Duplicate => Strings.Editor_AbbreviationTaken,
             _ => shown.Length == 0 || IsJustPrefix(shown) ? Strings.Editor_AbbreviationNone
@@ -1063,7 +1063,7 @@ public sealed class LibraryView : Grid
         _list.Items.Cast<ListBoxItem>().Select(i => (Snippet)i.Tag).ToList();
 
     internal IReadOnlyList<string> GroupNames =>
-        _groups.Items.Cast<ListBoxItem>().Select(PointerAutomation.GetName).ToList();
+        _groups.Items.Cast<ListBoxItem>().Select(AutomationProperties.GetName).ToList();
 
     internal void ShowGroup(string id) => _groups.SelectedItem = _groups.Items.Cast<ListBoxItem>()
         .First(i => SnippetLibrary.Ids.Equals(i.Tag as string, id));

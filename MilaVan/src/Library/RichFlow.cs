@@ -13,7 +13,7 @@ internal static class RichFlow
     {
         flow.Blocks.Clear();
         // One open list per nesting level 0 to 8, matching the clamp on each paragraph's level.
-        var lists = new List?[9];
+        var lists = new List?[RichText.MaxLevel + 1];
         foreach (var richParagraph in rich.Paragraphs)
         {
             var paragraph = new Paragraph();
@@ -26,7 +26,7 @@ internal static class RichFlow
                 flow.Blocks.Add(paragraph);
                 continue;
             }
-            var level = Math.Clamp(richParagraph.Level, 0, 8);
+            var level = Math.Clamp(richParagraph.Level, 0, RichText.MaxLevel);
             // A list item whose parent level has no open list moves up to the nearest open level.
             // A level-3 item right after a plain paragraph therefore becomes a level-0 item,
             // because the plain paragraph cleared every slot.
@@ -36,7 +36,7 @@ internal static class RichFlow
             }
             // Closes every deeper list, so a later deeper item opens a fresh nested list instead
             // of joining one under an earlier item.
-            for (var i = level + 1; i <= 8; i++)
+            for (var i = level + 1; i <= RichText.MaxLevel; i++)
             {
                 lists[i] = null;
             }
@@ -168,8 +168,8 @@ internal static class RichFlow
         foreach (var (block, list, level) in Blocks(flow.Blocks, RichList.None, -1))
         {
             // True when the block starts at or before the end bound.
-            var noStyle = to is null || block.ContentStart.CompareTo(to) <= 0;
-            if ((from is not null && block.ContentEnd.CompareTo(from) < 0) || !noStyle)
+            var beforeEnd = to is null || block.ContentStart.CompareTo(to) <= 0;
+            if ((from is not null && block.ContentEnd.CompareTo(from) < 0) || !beforeEnd)
             {
                 continue;
             }
@@ -184,7 +184,7 @@ internal static class RichFlow
             }
             // A block only partly inside the range still yields a paragraph, possibly with no
             // runs. This keeps one paragraph per block, which the position mapping depends on.
-            paragraphs.Add(new RichParagraph(runs, list, list is RichList.None ? 0 : Math.Clamp(level, 0, 8)));
+            paragraphs.Add(new RichParagraph(runs, list, list is RichList.None ? 0 : Math.Clamp(level, 0, RichText.MaxLevel)));
         }
         return RichText.Normalize(new RichDocument(paragraphs, pictures));
     }
@@ -267,8 +267,8 @@ internal static class RichFlow
                 {
                     var uri = hyperlink.NavigateUri;
                     // A hyperlink whose URI is not an absolute link keeps the outer link instead.
-                    var and = uri is { IsAbsoluteUri: true } && RichText.IsLink(uri.OriginalString) ? uri.OriginalString : link;
-                    ReadInlines(hyperlink.Inlines, underline, and, runs, pictures, from, to);
+                    var innerLink = uri is { IsAbsoluteUri: true } && RichText.IsLink(uri.OriginalString) ? uri.OriginalString : link;
+                    ReadInlines(hyperlink.Inlines, underline, innerLink, runs, pictures, from, to);
                     break;
                 }
                 case Span span:
