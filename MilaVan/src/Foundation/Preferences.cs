@@ -166,22 +166,22 @@ public sealed class Preferences : INotifyPropertyChanged
     public string ClipboardHistoryKeepMode
     {
         get;
-        set => Set(ref field, value == "days" ? "days" : "items");
-    } = "items";
+        set => Set(ref field, value == ClipLimit.DaysMode ? ClipLimit.DaysMode : ClipLimit.ItemsMode);
+    } = ClipLimit.ItemsMode;
 
     public int ClipboardHistoryKeepItems
     {
         get;
         // Any count outside ClipLimit.ItemChoices is stored as 50.
-        set => Set(ref field, ClipLimit.ItemChoices.Contains(value) ? value : 50);
-    } = 50;
+        set => Set(ref field, ClipLimit.ItemChoices.Contains(value) ? value : ClipLimit.DefaultItems);
+    } = ClipLimit.DefaultItems;
 
     public int ClipboardHistoryKeepDays
     {
         get;
         // Any count outside ClipLimit.DayChoices is stored as 7.
-        set => Set(ref field, ClipLimit.DayChoices.Contains(value) ? value : 7);
-    } = 7;
+        set => Set(ref field, ClipLimit.DayChoices.Contains(value) ? value : ClipLimit.DefaultDays);
+    } = ClipLimit.DefaultDays;
 
     public HotKey? ClipboardHistoryShortcut
     {

@@ -4,8 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DP = System.Windows.DependencyProperty;
-using F = System.Windows.FrameworkElement;
 
 /// <summary>A scroll viewer's content is inset by the space its visible scroll bars
 /// take, so nothing scrolls beneath a bar.</summary>
@@ -19,7 +17,7 @@ internal static class ScrollBarRoom
 
     /// <summary>The presenter's margin as the template set it, kept so each inset is
     /// added to it rather than to an earlier inset.</summary>
-    private static readonly DP TemplateMarginProperty = DP.RegisterAttached(
+    private static readonly DependencyProperty TemplateMarginProperty = DependencyProperty.RegisterAttached(
         "TemplateMargin", typeof(Thickness?), typeof(ScrollBarRoom));
 
     /// <summary>Hooks every ScrollViewer so its insets follow its bars, and gives an
@@ -50,12 +48,12 @@ internal static class ScrollBarRoom
 
         // Only a request for the whole element, raised by the element itself, is
         // widened; the widened request is raised again, so the guard lets it pass.
-        EventManager.RegisterClassHandler(typeof(F), F.RequestBringIntoViewEvent,
+        EventManager.RegisterClassHandler(typeof(FrameworkElement), FrameworkElement.RequestBringIntoViewEvent,
             new RequestBringIntoViewEventHandler((sender, e) =>
             {
                 // Skips requests for a sub-rectangle, requests forwarded from a descendant,
                 // elements not yet laid out, and the widened request this handler raises itself.
-                if (t_bringing || sender is not F source
+                if (t_bringing || sender is not FrameworkElement source
                     || !ReferenceEquals(e.OriginalSource, source)
                     || !ReferenceEquals(e.TargetObject, source)
                     || !e.TargetRect.IsEmpty || source.ActualWidth <= 0 || source.ActualHeight <= 0)
@@ -85,7 +83,7 @@ internal static class ScrollBarRoom
 
         // Before the template is applied there is nothing to inset; a later ScrollChanged tries
         // again.
-        if (viewer.Template?.FindName("PART_ScrollContentPresenter", viewer) is not F presenter)
+        if (viewer.Template?.FindName("PART_ScrollContentPresenter", viewer) is not FrameworkElement presenter)
         {
             return;
         }
@@ -102,8 +100,8 @@ internal static class ScrollBarRoom
             items.Margin = new(Edge);
         }
 
-        static F? Named(Control o, string part) =>
-            o.Template?.FindName(part, o) as F;
+        static FrameworkElement? Named(Control o, string part) =>
+            o.Template?.FindName(part, o) as FrameworkElement;
 
         var vertical = Named(viewer, "PART_VerticalScrollBar");
         var horizontal = Named(viewer, "PART_HorizontalScrollBar");
@@ -146,7 +144,7 @@ internal static class ScrollBarRoom
 
     /// <summary>Whether the bar's column (or row) in its grid falls within the
     /// columns (or rows) the presenter spans there.</summary>
-    private static bool Covers(F bar, F presenter, bool columns)
+    private static bool Covers(FrameworkElement bar, FrameworkElement presenter, bool columns)
     {
         if (VisualTreeHelper.GetParent(bar) is not Grid grid)
         {

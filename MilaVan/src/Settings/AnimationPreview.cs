@@ -174,8 +174,8 @@ internal sealed class AnimationPreview : Border
 
     /// <summary>Whether the mail and the signature are the dark pair of colours.</summary>
     private bool IsDark()
-        => Dark ?? ((TryFindResource("SolidBackgroundFillColorBaseBrush") as SolidColorBrush) is { } window
-            ? StageColors.Luminance(window.Color) < 0.3
+        => Dark ?? ((TryFindResource("SolidBackgroundFillColorBaseBrush") as SolidColorBrush) is { } background
+            ? StageColors.Luminance(background.Color) < 0.3
             : Palette.Dark);
 
     /// <summary>The chooser's one signature, spelled with the preference's prefix -- this is the one thing here that is the user's.</summary>
@@ -254,14 +254,12 @@ internal sealed class AnimationPreview : Border
 
         ReplaceAnimation animation = Playing;
         ReplacePreview.Moment moment = ReplacePreview.At(seconds, animation, _abbreviation.Length);
-        ReplacePreview.Moment key = moment;
         // Only whether the effect is running matters to the text layer, so its progress is
         // flattened to zero and fade is dropped; otherwise the text would be redrawn on every
         // frame of the effect.
-        key = moment with { Effect = moment.Effect.HasValue ? 0 : null, Fade = 0 };
+        ReplacePreview.Moment key = moment with { Effect = moment.Effect.HasValue ? 0 : null, Fade = 0 };
 
-        ReplacePreview.Moment? previous = _shown;
-        if (previous != key)
+        if (_shown != key)
         {
             _shown = key;
             _text.Draw(dc => DrawText(dc, moment));

@@ -18,7 +18,6 @@ using MilaVan.Library;
 using MilaVan.Shell;
 
 using Res = MilaVan.Resources.Strings;
-using wb = System.Windows.Controls;
 
 
 namespace MilaVan.Settings {
@@ -72,7 +71,7 @@ namespace MilaVan.Settings {
                                     null));
 
             // Pages are built through their factories, not all at once here.
-            _panel = new(pages.ToList(), Res.Common_Close, new CoffeeLink(), AppIcons.LogoImage(16).Source, "MilaVan", AppInfo.Version);
+            _panel = new(pages.ToList(), Res.Common_Close, new CoffeeLink(), AppIcons.Logo, "MilaVan", AppInfo.Version);
             _panel.CloseRequested += () => WindowClosing.CloseSafely(this);
             // Leaving the library page flushes pending library edits. Moving between other pages
             // does nothing.
@@ -144,7 +143,7 @@ namespace MilaVan.Settings {
 
         FrameworkElement GeneralPage() {
             var preferences = Preferences.Shared;
-            var startup = new wb.CheckBox { IsChecked = Startup.IsEnabled };
+            var startup = new CheckBox { IsChecked = Startup.IsEnabled };
             startup.SetResourceReference(StyleProperty, "ToggleSwitch");
             startup.Click += (_, _) => {
                 Startup.Set(startup.IsChecked == true);
@@ -156,8 +155,8 @@ namespace MilaVan.Settings {
             // The language group. None means "Windows decides".
             var startedWith = preferences.Language ?? "";
             var languages = new List<(string, string)> { (Res.Language_System, "") };
-            languages.AddRange(AppLanguage.Languages.Select(l => (l.Item2, l.Item1)));
-            wb.ComboBox language = SettingsKit.Choice<string>("Language", languages, 180);
+            languages.AddRange(AppLanguage.Languages.Select(l => (l.Name, l.Code)));
+            ComboBox language = SettingsKit.Choice<string>("Language", languages, 180);
             // The binding is removed so every choice goes through the handler below. The handler
             // maps the "system" entry ("") to null.
             BindingOperations.ClearBinding(language, Selector.SelectedValueProperty);
@@ -190,7 +189,7 @@ namespace MilaVan.Settings {
                                         SettingsKit.Buttons(useDefault,
                                                             SettingsKit.Button(Res.Settings_ShowInExplorer, SnippetsFolder.Reveal),
                                                             SettingsKit.Button(Res.Settings_ChangeFolder, () => SnippetsFolder.Choose(this))));
-            ((StackPanel)((Grid)where).Children[0]).Children.Add(folder);
+            ((StackPanel)where.Children[0]).Children.Add(folder);
 
             // The app-wide summon shortcut, taken by another app leaves this
             // blank - the control says so instead of silently doing nothing.
@@ -230,7 +229,7 @@ namespace MilaVan.Settings {
 
         FrameworkElement ExpansionPage() {
             var preferences = Preferences.Shared;
-            var prefix = new wb.ComboBox { MinWidth = 120, SelectedValuePath = "Tag" };
+            var prefix = new ComboBox { MinWidth = 120, SelectedValuePath = "Tag" };
             foreach (string value in Preferences.Prefixes) {
                 prefix.Items.Add(new ComboBoxItem {
                     Content = value.Length == 0 ? Res.Settings_PrefixNone : value,
@@ -254,7 +253,7 @@ namespace MilaVan.Settings {
                 // DateTimeOffset.MaxValue means paused until resumed by hand. Any other value is
                 // shown as a local short time.
                 if (preferences.PausedUntil is { } when) {
-                    ((TextBlock)((StackPanel)((Grid)paused).Children[0]).Children[0]).Text = when == DateTimeOffset.MaxValue
+                    ((TextBlock)((StackPanel)paused.Children[0]).Children[0]).Text = when == DateTimeOffset.MaxValue
                         ? Res.Settings_PausedUntilResumed
                         : string.Format(Res.Settings_PausedUntil, when.ToLocalTime().ToString("t"));
                     }

@@ -87,7 +87,7 @@ internal sealed class SyncedPreferences(Preferences preferences) : ISyncedSettin
             preferences.TypedLineBreakId = lineBreak.GetString()!;
         if (shared.TryGetValue("clipboard.keep_mode", out var keepMode)
             && keepMode.ValueKind == JsonValueKind.String
-            && keepMode.GetString() is "items" or "days")
+            && keepMode.GetString() is ClipLimit.ItemsMode or ClipLimit.DaysMode)
             preferences.ClipboardHistoryKeepMode = keepMode.GetString()!;
         // A number counts only when it fits in an int and is one of ClipLimit's choices. For
         // example, 3.5 or an unlisted count such as 7 is ignored.
@@ -164,7 +164,7 @@ internal sealed class SyncedPreferences(Preferences preferences) : ISyncedSettin
         if (s.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Windows)) modifiers.Add("windows");
         return new JsonObject
         {
-            ["key_code"] = (int)System.Windows.Input.KeyInterop.VirtualKeyFromKey(s.Key),
+            ["key_code"] = System.Windows.Input.KeyInterop.VirtualKeyFromKey(s.Key),
             ["modifiers"] = modifiers,
             ["display"] = s.ToString(),
         };
